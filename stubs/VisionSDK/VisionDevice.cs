@@ -1,0 +1,4 @@
+namespace VisionSDK
+{
+    public class VisionDevice { }
+}
