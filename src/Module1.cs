@@ -136,6 +136,7 @@ internal partial class Module1
     [SuppressUnmanagedCodeSecurity]
     internal static extern unsafe int DialogOnInitDialog(CDialog* p0);
 
+    [DllImport("ucrtbase.dll", EntryPoint = "delete")]
     [MethodImpl(MethodImplOptions.PreserveSig | MethodImplOptions.Unmanaged)]
     [SuppressUnmanagedCodeSecurity]
     internal static extern unsafe void delete(void* p0);
@@ -159,6 +160,7 @@ internal partial class Module1
     [SuppressUnmanagedCodeSecurity]
     internal static extern unsafe void DeleteArray(void* p0, uint p1);
 
+    [DllImport("ucrtbase.dll", EntryPoint = "deleteSized")]
     [MethodImpl(MethodImplOptions.PreserveSig | MethodImplOptions.Unmanaged)]
     [SuppressUnmanagedCodeSecurity]
     internal static extern unsafe void delete(void* p0, uint p1);
@@ -241,6 +243,7 @@ internal partial class Module1
     [SuppressUnmanagedCodeSecurity]
     internal static extern unsafe int PostMessageW(HWND__* p0, uint p1, uint p2, int p3);
 
+    [DllImport("ucrtbase.dll", EntryPoint = "DeleteArray")]
     [MethodImpl(MethodImplOptions.PreserveSig | MethodImplOptions.Unmanaged)]
     [SuppressUnmanagedCodeSecurity]
     internal static extern unsafe void DeleteArray(void* p0);
@@ -255,6 +258,7 @@ internal partial class Module1
     [SuppressUnmanagedCodeSecurity]
     internal static extern unsafe void DialogOnCancel(CDialog* p0);
 
+    [DllImport("OPCToolkit.dll", EntryPoint = "ServerInterfaceSetDescription")]
     [MethodImpl(MethodImplOptions.PreserveSig | MethodImplOptions.Unmanaged)]
     [SuppressUnmanagedCodeSecurity]
     internal static extern unsafe int ServerInterfaceSetDescription(CTKServerInterface* p0, ushort* p1);
@@ -299,6 +303,7 @@ internal partial class Module1
     [SuppressUnmanagedCodeSecurity]
     internal static extern unsafe ATL.CStringW* ConstructString(ATL.CStringW* p0, ushort* p1);
 
+    [DllImport("OPCToolkit.dll", EntryPoint = "BrowserAddElement")]
     [MethodImpl(MethodImplOptions.PreserveSig | MethodImplOptions.Unmanaged)]
     [SuppressUnmanagedCodeSecurity]
     internal static extern unsafe int BrowserAddElement(CTKBrowser* p0, ushort* p1, ushort* p2, int p3);
@@ -313,6 +318,7 @@ internal partial class Module1
     [SuppressUnmanagedCodeSecurity]
     internal static extern unsafe void TKFree(void* p0);
 
+    [DllImport("OPCToolkit.dll", EntryPoint = "TKAlloc")]
     [MethodImpl(MethodImplOptions.PreserveSig | MethodImplOptions.Unmanaged)]
     [SuppressUnmanagedCodeSecurity]
     internal static extern unsafe void* TKAlloc(uint p0);
@@ -327,10 +333,12 @@ internal partial class Module1
     [SuppressUnmanagedCodeSecurity]
     internal static extern unsafe void PtrListDestruct(CPtrList* p0);
 
+    [DllImport("OPCToolkit.dll", EntryPoint = "BrowserDestruct")]
     [MethodImpl(MethodImplOptions.PreserveSig | MethodImplOptions.Unmanaged)]
     [SuppressUnmanagedCodeSecurity]
     internal static extern unsafe void BrowserDestruct(CTKBrowser* p0);
 
+    [DllImport("OPCToolkit.dll", EntryPoint = "BrowserConstruct")]
     [MethodImpl(MethodImplOptions.PreserveSig | MethodImplOptions.Unmanaged)]
     [SuppressUnmanagedCodeSecurity]
     internal static extern unsafe CTKBrowser* BrowserConstruct(CTKBrowser* p0);
@@ -425,6 +433,7 @@ internal partial class Module1
     [SuppressUnmanagedCodeSecurity]
     internal static extern unsafe void WinAppCleanup(CWinApp* p0);
 
+    [DllImport("OPCToolkit.dll", EntryPoint = "ServerInterfaceStart")]
     [MethodImpl(MethodImplOptions.PreserveSig | MethodImplOptions.Unmanaged)]
     [SuppressUnmanagedCodeSecurity]
     internal static extern unsafe int ServerInterfaceStart(CTKServerInterface* p0);
@@ -454,6 +463,7 @@ internal partial class Module1
     [SuppressUnmanagedCodeSecurity]
     internal static extern void CoUninitialize();
 
+    [DllImport("OPCToolkit.dll", EntryPoint = "ServerInterfaceShutdown")]
     [MethodImpl(MethodImplOptions.PreserveSig | MethodImplOptions.Unmanaged)]
     [SuppressUnmanagedCodeSecurity]
     internal static extern unsafe void ServerInterfaceShutdown(CTKServerInterface* p0);
@@ -468,6 +478,7 @@ internal partial class Module1
     [SuppressUnmanagedCodeSecurity]
     internal static extern unsafe void SetRegistryKey(CWinApp* p0, ushort* p1);
 
+    [DllImport("OPCToolkit.dll", EntryPoint = "ServerInterfaceSetState")]
     [MethodImpl(MethodImplOptions.PreserveSig | MethodImplOptions.Unmanaged)]
     [SuppressUnmanagedCodeSecurity]
     internal static extern unsafe int ServerInterfaceSetState(CTKServerInterface* p0, tagOPCSERVERSTATE p1);
@@ -481,14 +492,17 @@ internal partial class Module1
     [SuppressUnmanagedCodeSecurity]
     internal static extern unsafe void AfxEnableControlContainer(COccManager* p0);
 
+    [DllImport("OPCToolkit.dll", EntryPoint = "ServerInterfaceSetCallback")]
     [MethodImpl(MethodImplOptions.PreserveSig | MethodImplOptions.Unmanaged)]
     [SuppressUnmanagedCodeSecurity]
     internal static extern unsafe void ServerInterfaceSetCallback(CTKServerInterface* p0, CTKServerCallback* p1);
 
+    [DllImport("OPCToolkit.dll", EntryPoint = "ServerInterfaceRegister")]
     [MethodImpl(MethodImplOptions.PreserveSig | MethodImplOptions.Unmanaged)]
     [SuppressUnmanagedCodeSecurity]
     internal static extern unsafe int ServerInterfaceRegister(CTKServerInterface* p0, int p1);
 
+    [DllImport("OPCToolkit.dll", EntryPoint = "ServerInterfaceUnregister")]
     [MethodImpl(MethodImplOptions.PreserveSig | MethodImplOptions.Unmanaged)]
     [SuppressUnmanagedCodeSecurity]
     internal static extern unsafe int ServerInterfaceUnregister(CTKServerInterface* p0);
@@ -498,6 +512,7 @@ internal partial class Module1
     [SuppressUnmanagedCodeSecurity]
     internal static extern unsafe int AfxMessageBox(ushort* p0, uint p1, uint p2);
 
+    [DllImport("OPCToolkit.dll", EntryPoint = "ServerInterfaceStop")]
     [MethodImpl(MethodImplOptions.PreserveSig | MethodImplOptions.Unmanaged)]
     [SuppressUnmanagedCodeSecurity]
     internal static extern unsafe int ServerInterfaceStop(CTKServerInterface* p0);
@@ -522,6 +537,7 @@ internal partial class Module1
     [SuppressUnmanagedCodeSecurity]
     internal static extern unsafe uint timeGetDevCaps(timecaps_tag* p0, uint p1);
 
+    [DllImport("OPCToolkit.dll", EntryPoint = "ServerInterfaceInitialize")]
     [MethodImpl(MethodImplOptions.PreserveSig | MethodImplOptions.Unmanaged)]
     [SuppressUnmanagedCodeSecurity]
     internal static extern unsafe int ServerInterfaceInitialize(CTKServerInterface* p0, HINSTANCE__* p1, _GUID* p2, ushort* p3, int p4, byte* p5, byte* p6, uint p7);
@@ -629,6 +645,7 @@ internal partial class Module1
     [SuppressUnmanagedCodeSecurity]
     internal static extern unsafe void CallbackDestruct(CTKServerCallback* p0);
 
+    [DllImport("OPCToolkit.dll", EntryPoint = "CallbackConstruct")]
     [MethodImpl(MethodImplOptions.PreserveSig | MethodImplOptions.Unmanaged)]
     [SuppressUnmanagedCodeSecurity]
     internal static extern unsafe CTKServerCallback* CallbackConstruct(CTKServerCallback* p0);
@@ -987,6 +1004,7 @@ internal partial class Module1
     [SuppressUnmanagedCodeSecurity]
     internal static extern unsafe int ParseWideInt(ushort* p0);
 
+    [DllImport("OPCToolkit.dll", EntryPoint = "TKItemUpdate")]
     [MethodImpl(MethodImplOptions.PreserveSig | MethodImplOptions.Unmanaged)]
     [SuppressUnmanagedCodeSecurity]
     internal static extern unsafe int TKItemUpdate(CTKItem* p0);
