@@ -47,7 +47,7 @@ internal partial class Module1
     /// End of the per-appdomain exit list, kept encoded like its begin; decode it before any use.
     /// </summary>
     [FixedAddressValueType]
-    internal static unsafe delegate*<void>* __onexitend_app_domain;
+    internal static unsafe void* __onexitend_app_domain;
 
     // Force this global to live at a stable location:
     [FixedAddressValueType]
@@ -68,7 +68,7 @@ internal partial class Module1
     /// Start of the per-appdomain exit list, kept encoded with EncodePointer.
     /// </summary>
     [FixedAddressValueType]
-    internal static unsafe delegate*<void>* __onexitbegin_app_domain;
+    internal static unsafe void* __onexitbegin_app_domain;
 
     /// <summary>
     /// The exit-list pointers are stored encoded: every read goes through DecodePointer and every
@@ -3257,7 +3257,7 @@ internal partial class Module1
     /// func, a missing lock object, or an out-of-memory failure.
     /// </summary>
     [SecurityCritical]
-    internal unsafe static int _atexit_helper(delegate*<void> func, uint* __pexit_list_size, delegate*<void>** __ponexitend_e, delegate*<void>** __ponexitbegin_e)
+    internal unsafe static int _atexit_helper(delegate*<void> func, uint* __pexit_list_size, void** __ponexitend_e, void** __ponexitbegin_e)
     {
         bool flag = true;
         delegate*<void> registered = null;
@@ -3273,8 +3273,8 @@ internal partial class Module1
             {
                 try
                 {
-                    delegate*<void>* begin = (delegate*<void>*)DecodePointer((void*)(*(int*)__ponexitbegin_e));
-                    delegate*<void>* end = (delegate*<void>*)DecodePointer((void*)(*(int*)__ponexitend_e));
+                    void* begin = (delegate*<void>*)DecodePointer((void*)(*(int*)__ponexitbegin_e));
+                    void* end = (delegate*<void>*)DecodePointer((void*)(*(int*)__ponexitend_e));
                     int used = (int)((nint)end - (nint)begin);
                     // The list grows once the used entries, (end − begin) / 4, reach the capacity.
                     if ((uint)(*(int*)__pexit_list_size - 1) < ((uint)used >> 2))

@@ -34,9 +34,9 @@ internal partial class Module1
     /// <summary>
     /// The process exit list: begin and end kept encoded, capacity in entries.
     /// </summary>
-    internal static unsafe delegate*<void>* xp;
+    internal static unsafe void* xp;
 
-    internal static unsafe delegate*<void>* xt;
+    internal static unsafe void* xt;
 
     internal static uint xq;
 
@@ -122,8 +122,8 @@ internal partial class Module1
     internal unsafe static int _atexit_m(delegate*<void> func)
     {
         fixed (uint* size = &xq)
-        fixed (delegate*<void>** end = &xt)
-        fixed (delegate*<void>** begin = &xp)
+        fixed (void** end = &xt)
+        fixed (void** begin = &xp)
         {
             return _atexit_helper(func, size, end, begin);
         }
@@ -131,8 +131,8 @@ internal partial class Module1
 
     internal unsafe static void _exit_callback()
     {
-        fixed (delegate*<void>** end = &xt)
-        fixed (delegate*<void>** begin = &xp)
+        fixed (void** end = &xt)
+        fixed (void** begin = &xp)
         {
             ExitListRun(begin, end);
         }
@@ -141,8 +141,8 @@ internal partial class Module1
 
     internal unsafe static void _app_exit_callback()
     {
-        fixed (delegate*<void>** end = &__onexitend_app_domain)
-        fixed (delegate*<void>** begin = &__onexitbegin_app_domain)
+        fixed (void** end = &__onexitend_app_domain)
+        fixed (void** begin = &__onexitbegin_app_domain)
         {
             ExitListRun(begin, end);
         }
@@ -152,7 +152,7 @@ internal partial class Module1
     /// <summary>
     /// Calls the 4-byte entries of an encoded exit list from the last to the first, then frees it.
     /// </summary>
-    internal unsafe static void ExitListRun(delegate*<void>** __ponexitbegin_e, delegate*<void>** __ponexitend_e)
+    internal unsafe static void ExitListRun(void** __ponexitbegin_e, void** __ponexitend_e)
     {
         if (*(int*)__ponexitbegin_e == 0)
         {

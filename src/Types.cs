@@ -9,6 +9,7 @@ internal struct CArchive { }
 internal struct CButton { }
 internal struct CCriticalSection { }
 internal struct CDataExchange { }
+// 56 bytes: +20 VARTYPE, +32 access rights, +48 name (CStringW), +52 its OPCCapableImpact.
 internal struct CDerivedItem { }
 internal struct CDialog { }
 internal struct CDumpContext { }
@@ -16,10 +17,17 @@ internal struct CEvent { }
 internal struct CException { }
 internal struct CFileFind { }
 internal struct CFileStatus { }
+// 572 bytes: +4 tree, +8 current branch, +12 position, +16 browse type, +544 the flat list.
 internal struct CHierBrowser { }
 internal struct CImageList { }
+// 336 bytes: CWinAppEx to +288, +292 OPCNamespace, +300 ImpactList (head, size), +308 the toolkit
+// server, +312 the callback, +316 the discovery thread, +320 a CCriticalSection*, +324 the mutex,
+// +328 the main dialog, +332 the exit dialog.
 internal struct CImpactOPCServerApp { }
+// 32 bytes: +0 its tree, +4 item, +8 parent, +12 next, +16 previous, +20 first child, +24 last
+// child, +28 name (CStringW).
 internal struct CItemNode { }
+// +4 the first top-level node. OPCNamespace is the same tree.
 internal struct CItemTree { }
 internal struct CMenu { }
 internal struct CObject { }
@@ -30,6 +38,8 @@ internal struct CSingleLock { }
 internal struct CStatic { }
 internal struct CStdioFile { }
 internal struct CSyncObject { }
+// 1152 bytes: CWnd, +128 icon added, +136 NOTIFYICONDATAW, +1112 animation timer, +1136 saved icon,
+// +1140 default menu item, +1144 the window that gets the menu's commands.
 internal struct CSystemTray { }
 internal struct CTKBrowser { }
 internal struct CTKItem { }
@@ -41,6 +51,7 @@ internal struct CWinAppEx { }
 internal struct CWinThread { }
 internal struct CWnd { }
 internal struct CapableImpactHolder { }
+// 40 bytes: +0 the stop CEvent, +32 the thread's GCHandle, +36 the app.
 internal struct DiscoveryThread { }
 internal struct ExitDlg { }
 internal struct HBRUSH__ { }
@@ -50,14 +61,22 @@ internal struct HINSTANCE__ { }
 internal struct HKEY__ { }
 internal struct HMENU__ { }
 internal struct HWND__ { }
+// +4 handles, +8 count, +12 capacity.
 internal struct IconArray { }
 internal struct ImpactList { }
+// 32 bytes: CTKServerCallback to +28, +28 the app.
 internal struct ImpactOPCServerCallback { }
+// 392 bytes: CDialog to +168, +168 icon, +172 timer, +176 hidden flag, +180 the tray, +184 the app,
+// +192 the tree (1004), +328 the status text (1013).
 internal struct ImpactOPCServerDlg { }
+// 64 bytes: +0 CCriticalSection, +32 CStdioFile.
 internal struct ImpactOPCServerLogger { }
 internal struct ItemPtrList { }
+// 272 bytes: +0 VisionDeviceRoot, +4 name and +28 address (wstrings), +204 the tool input list
+// (nodes of 44 bytes: +8 name, +32 type, +36 index).
 internal struct OPCCapableImpact { }
 internal struct OPCNamespace { }
+// 232 bytes: CDialog to +168, +168 the checkbox (1023).
 internal struct SettingsDialog { }
 internal struct StringPtrList { }
 internal struct VisionDeviceRoot { }

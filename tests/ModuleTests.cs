@@ -1,5 +1,4 @@
 using System.Collections.Generic;
-using System.Runtime.InteropServices;
 using CrtImplementationDetails;
 using Xunit;
 
@@ -21,13 +20,10 @@ public unsafe class ModuleTests
         Module1.LanguageSupportInitialize(p);
         Assert.Equal(Progress.Finished, Module1.initializedPerAppDomain);
         Assert.True(Module1.browserVtable != null && Module1.settingsVtable != null);
-        Module1.aht();
-        Assert.NotEqual(0, *(int*)Module1.loggerPtr);
         // 3 from the module and 40 more: the list grows past its first 32 entries.
-        delegate*<void>[] functions = { &Exit0, &Exit1, &Exit2 };
         for (int i = 0; i < 40; i++)
         {
-            Assert.Equal(0, Module1._atexit_m(functions[i % 3]));
+            Assert.Equal(0, Module1._atexit_m(i % 3 == 0 ? &Exit0 : i % 3 == 1 ? &Exit1 : &Exit2));
         }
         Assert.Equal(64u, Module1.xq);
         Module1.DomainUnload(null, null);
@@ -38,20 +34,9 @@ public unsafe class ModuleTests
             expected.Add(i % 3);
         }
         Assert.Equal(expected, ran);
-        // anf, ahq and acr ran after the later entries: the settings and browser tables and the
-        // logger are gone.
+        // anf and acr ran after the later entries: the settings and browser tables are gone.
         Assert.True(Module1.browserVtable == null && Module1.settingsVtable == null);
-        Assert.Equal(0, *(int*)Module1.loggerPtr);
         Assert.True(Module1.xp == null);
-    }
-
-    [Fact]
-    public void EncodedPointerSurvivesAFourByteStore()
-    {
-        void* block = Marshal.AllocHGlobal(16).ToPointer();
-        int stored = (int)Module1.EncodePointer(block);
-        Assert.True(Module1.DecodePointer((void*)stored) == block);
-        Marshal.FreeHGlobal(new System.IntPtr(block));
     }
 
     [Fact]

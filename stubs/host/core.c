@@ -1,12 +1,12 @@
 /*
- * Host stand-in (part of libImpactHost.so): the core. It stands for the low-level parts of
- * Windows and the C runtime that the program and the rest of the host build on: memory below
- * 2 GB (operator new/delete, malloc/free, memmove), EncodePointer/DecodePointer, calls into the
- * program through its registered dispatcher, UTF-16 helpers, and KERNEL32's last error, critical
- * sections, events, named mutexes, handles, module name and WideCharToMultiByte.
+ * Host stand-in (part of libImpactHost.so), the core: stands for the low-level parts of Windows
+ * and the C runtime the rest builds on. Memory below 2 GB (operator new/delete, malloc/free),
+ * memmove, EncodePointer/DecodePointer, calls into the program through its dispatcher, UTF-16
+ * helpers, and KERNEL32's last error, critical sections, events, named mutexes, handles, module
+ * name and WideCharToMultiByte.
  */
 #define _GNU_SOURCE
-#include "host.h"
+#include "core.h"
 #include <errno.h>
 #include <fcntl.h>
 #include <limits.h>
@@ -20,61 +20,32 @@
 #include <time.h>
 #include <unistd.h>
 
-/* ---- memory below 2 GB: one MAP_32BIT region, a 16-byte header, free lists by size class ---- */
+/* ---- low memory: one MAP_32BIT region, a 16-byte header per block, free lists by size class ---- */
 
 #define MAGIC_USED 0xA110C8EDu
 #define MAGIC_FREE 0xF4EEB10Cu
-#define NCLASS 300
 struct hdr { uint32_t magic, cls; uint64_t cap; };
-
 static char *rbase, *rtop, *rend;
-static void *freel[NCLASS];
+static void *freel[300];
 static pthread_mutex_t lowlock = PTHREAD_MUTEX_INITIALIZER;
-
-static int region_init(void)
-{
-    for (size_t sz = 256u << 20; sz >= (16u << 20); sz >>= 1) {
-        void *p = mmap(NULL, sz, PROT_READ | PROT_WRITE,
-                       MAP_PRIVATE | MAP_ANONYMOUS | MAP_32BIT | MAP_NORESERVE, -1, 0);
-        if (p != MAP_FAILED) {
-            rbase = rtop = p;
-            rend = rbase + sz;
-            return 1;
-        }
-    }
-    fprintf(stderr, "host: cannot map memory below 2 GB\n");
-    return 0;
-}
-
-/* size class of a payload of n bytes: 16-byte steps up to 4 KB, then powers of two */
-static uint32_t size_class(size_t n, size_t *cap)
-{
-    if (n == 0) n = 1;
-    if (n <= 4096) {
-        *cap = (n + 15) & ~(size_t)15;
-        return (uint32_t)(*cap / 16);
-    }
-    uint32_t k = 13;
-    while (((size_t)1 << k) < n) k++;
-    *cap = (size_t)1 << k;
-    return 256 + k - 12;
-}
 
 void *low_alloc(size_t n)
 {
-    size_t cap;
+    size_t cap = n <= 4096 ? ((n ? n : 1) + 15) & ~(size_t)15 : 8192;   /* 16-byte steps, then powers of two */
+    uint32_t cls = (uint32_t)(cap / 16);
     if (n > (64u << 20)) return NULL;
-    uint32_t cls = size_class(n, &cap);
-    pthread_mutex_lock(&lowlock);
+    if (n > 4096) for (cls = 257; cap < n; cap *= 2) cls++;
     struct hdr *h = NULL;
-    int reused = 0;
-    if (!rbase && !region_init()) { pthread_mutex_unlock(&lowlock); return NULL; }
+    pthread_mutex_lock(&lowlock);
+    for (size_t sz = 256u << 20; !rbase && sz >= (16u << 20); sz /= 2) {
+        void *p = mmap(NULL, sz, PROT_READ | PROT_WRITE, MAP_PRIVATE | MAP_ANONYMOUS | MAP_32BIT | MAP_NORESERVE, -1, 0);
+        if (p != MAP_FAILED) rbase = rtop = p, rend = rbase + sz;
+    }
     if (freel[cls]) {
-        void *p = freel[cls];
-        freel[cls] = *(void **)p;
-        h = (struct hdr *)p - 1;
-        reused = 1;
-    } else if ((size_t)(rend - rtop) >= cap + sizeof *h) {
+        h = (struct hdr *)freel[cls] - 1;
+        freel[cls] = *(void **)freel[cls];
+        memset(h + 1, 0, cap);
+    } else if (rbase && (size_t)(rend - rtop) >= cap + sizeof *h) {
         h = (struct hdr *)rtop;
         rtop += cap + sizeof *h;
         h->cls = cls;
@@ -82,25 +53,22 @@ void *low_alloc(size_t n)
     }
     if (h) h->magic = MAGIC_USED;
     pthread_mutex_unlock(&lowlock);
-    if (!h) { fprintf(stderr, "host: low memory exhausted (%zu bytes asked)\n", n); return NULL; }
-    if (reused) memset(h + 1, 0, cap);
-    return h + 1;
+    if (!h) fprintf(stderr, "host: no memory below 2 GB for %zu bytes\n", n);
+    return h ? h + 1 : NULL;
 }
 
-/* 1 if p is the start of a live block from low_alloc */
 int low_block(const void *p)
 {
     const char *c = p;
-    if (!rbase || c < rbase + sizeof(struct hdr) || c >= rtop || ((uintptr_t)c & 15)) return 0;
-    return ((const struct hdr *)c - 1)->magic == MAGIC_USED;
+    return rbase && c >= rbase + sizeof(struct hdr) && c < rtop && !((uintptr_t)c & 15) &&
+           ((const struct hdr *)c - 1)->magic == MAGIC_USED;
 }
 
 void low_free(void *p)
 {
     if (!p) return;
     if (!low_block(p)) {
-        if ((char *)p >= rbase && (char *)p < rtop)
-            fprintf(stderr, "host: free of %p which is not a live block\n", p);
+        if ((char *)p >= rbase && (char *)p < rtop) fprintf(stderr, "host: free of %p, not a live block\n", p);
         return;
     }
     struct hdr *h = (struct hdr *)p - 1;
@@ -111,27 +79,24 @@ void low_free(void *p)
     pthread_mutex_unlock(&lowlock);
 }
 
-static void *new_or_die(uint32_t n)
+void *new(uint32_t n)                          /* EntryPoint "new": operator new */
 {
     void *p = low_alloc(n);
-    if (!p) { fprintf(stderr, "host: operator new(%u) failed\n", n); fflush(stderr); abort(); }
+    if (!p) { fprintf(stderr, "host: operator new(%u) failed\n", n); abort(); }
     return p;
 }
-
-/* EntryPoint "new": operator new */
-void *new(uint32_t n) { return new_or_die(n); }
 void delete(void *p) { low_free(p); }
 void deleteSized(void *p, uint32_t n) { (void)n; low_free(p); }
 void DeleteArray(void *p) { low_free(p); }
 void DeleteArraySized(void *p, uint32_t n) { (void)n; low_free(p); }
 void *AllocateMemory(uint32_t n) { return low_alloc(n); }
-/* the program's free(): only host memory is ever handed to it */
-void free(void *p) { low_free(p); }
+void free(void *p) { low_free(p); }            /* the program's free: only host memory reaches it */
 void *LocalFree(void *p) { low_free(p); return NULL; }
 
 __attribute__((optimize("no-tree-loop-distribute-patterns")))
-void *memmove(void *dst, const void *src, uint32_t n)
+void *memmove(void *dst, const void *src, size_t len)
 {
+    uint32_t n = (uint32_t)len;                  /* the program passes a 32-bit uint */
     unsigned char *d = dst;
     const unsigned char *s = src;
     if (d < s) for (uint32_t i = 0; i < n; i++) d[i] = s[i];
@@ -139,7 +104,7 @@ void *memmove(void *dst, const void *src, uint32_t n)
     return dst;
 }
 
-/* ---- EncodePointer/DecodePointer: a token is 2*index+1 < 65536, never a valid address ---- */
+/* ---- EncodePointer: a token is 2*index+1 below 65536, which is never a valid address ---- */
 
 #define NENC 32768
 static void *enc[NENC];
@@ -160,17 +125,15 @@ void *EncodePointer(void *p)
 void *DecodePointer(void *p)
 {
     uintptr_t v = (uintptr_t)p;
-    void *r = p;
     pthread_mutex_lock(&enclock);
-    if (v < 2 * NENC && (v & 1) && (int)(v / 2) < nenc) r = enc[v / 2];
+    if (v < 2 * NENC && (v & 1) && (int)(v / 2) < nenc) p = enc[v / 2];
     pthread_mutex_unlock(&enclock);
-    return r;
+    return p;
 }
 
 /* ---- calls into the program ---- */
 
 static HostDispatch dispatcher;
-
 void HostSetDispatcher(HostDispatch f) { dispatcher = f; }
 
 int host_call(int fn, int sig, int a0, int a1, int a2, int a3, int a4)
@@ -181,10 +144,8 @@ int host_call(int fn, int sig, int a0, int a1, int a2, int a3, int a4)
 
 int vslot(void *obj, int slot)
 {
-    if (!obj) return 0;
-    uint32_t vt = *(uint32_t *)obj;
-    if (!vt) return 0;
-    return (int)((uint32_t *)PTR(vt))[slot];
+    uint32_t vt = obj ? U32(obj, 0) : 0;
+    return vt ? (int)U32(PTR(vt), 4 * slot) : 0;
 }
 
 int vcall(void *obj, int slot, int sig, int a1, int a2, int a3, int a4)
@@ -207,35 +168,36 @@ wchar *wdup(const wchar *s)
     if (!s) return NULL;
     size_t n = wlen(s);
     wchar *d = low_alloc((n + 1) * 2);
-    if (d) memcpy(d, s, n * 2);
+    memcpy(d, s, n * 2);
     return d;
 }
 
-/* n units of UTF-16 to UTF-8; writes whole characters while they fit in cap; returns bytes needed */
-size_t utf16_to_utf8(const wchar *s, size_t n, char *out, size_t cap)
+size_t utf16_to_utf8(const wchar *s, size_t n, char *out, size_t cap, size_t *done)
 {
-    size_t need = 0;
-    if (!out) cap = 0;
+    size_t need = 0, fits = 1;
+    if (done) *done = 0;
     for (size_t i = 0; i < n; i++) {
         uint32_t c = s[i];
         if (c >= 0xD800 && c < 0xDC00 && i + 1 < n && s[i + 1] >= 0xDC00 && s[i + 1] < 0xE000)
             c = 0x10000 + ((c - 0xD800) << 10) + (s[++i] - 0xDC00);
         else if (c >= 0xD800 && c < 0xE000)
             c = 0xFFFD;
-        unsigned char b[4];
-        int k;
-        if (c < 0x80) { b[0] = c; k = 1; }
-        else if (c < 0x800) { b[0] = 0xC0 | c >> 6; b[1] = 0x80 | (c & 63); k = 2; }
-        else if (c < 0x10000) { b[0] = 0xE0 | c >> 12; b[1] = 0x80 | ((c >> 6) & 63); b[2] = 0x80 | (c & 63); k = 3; }
-        else { b[0] = 0xF0 | c >> 18; b[1] = 0x80 | ((c >> 12) & 63); b[2] = 0x80 | ((c >> 6) & 63); b[3] = 0x80 | (c & 63); k = 4; }
-        if (need + k <= cap) memcpy(out + need, b, k);
-        else cap = 0;
+        int k = c < 0x80 ? 1 : c < 0x800 ? 2 : c < 0x10000 ? 3 : 4;
+        fits = fits && out && need + k <= cap;
+        if (fits) {
+            char *o = out + need;
+            if (k == 1) o[0] = (char)c;
+            else {
+                o[0] = (char)((0xF00 >> k) | (c >> (6 * (k - 1))));
+                for (int j = 1; j < k; j++) o[j] = (char)(0x80 | ((c >> (6 * (k - 1 - j))) & 63));
+            }
+            if (done) *done = need + k;
+        }
         need += k;
     }
     return need;
 }
 
-/* NUL-terminated UTF-8 to UTF-16; writes up to cap units; returns units needed (no NUL) */
 size_t utf8_to_utf16(const char *s, wchar *out, size_t cap)
 {
     const unsigned char *u = (const unsigned char *)s;
@@ -248,10 +210,10 @@ size_t utf8_to_utf16(const char *s, wchar *out, size_t cap)
         for (; more && (*u & 0xC0) == 0x80; more--) c = c << 6 | (*u++ & 63);
         if (more) c = 0xFFFD;
         if (c >= 0x10000) {
-            if (out && n + 2 <= cap) { out[n] = 0xD800 + ((c - 0x10000) >> 10); out[n + 1] = 0xDC00 + (c & 0x3FF); }
+            if (out && n + 2 <= cap) out[n] = 0xD800 + ((c - 0x10000) >> 10), out[n + 1] = 0xDC00 + (c & 0x3FF);
             n += 2;
         } else {
-            if (out && n < cap) out[n] = c;
+            if (out && n < cap) out[n] = (wchar)c;
             n++;
         }
     }
@@ -263,32 +225,24 @@ wchar *wfromutf8(const char *s)
     if (!s) return NULL;
     size_t n = utf8_to_utf16(s, NULL, 0);
     wchar *w = low_alloc((n + 1) * 2);
-    if (w) utf8_to_utf16(s, w, n);
+    utf8_to_utf16(s, w, n);
     return w;
 }
 
 char *wtoutf8(const wchar *s, char *buf, size_t n)
 {
+    size_t k = 0;
     if (!n) return buf;
-    size_t k = 0, len = wlen(s);
-    for (size_t i = 0; i < len; i++) {     /* whole characters while they fit */
-        size_t w = (s[i] >= 0xD800 && s[i] < 0xDC00 && i + 1 < len) ? 2 : 1;
-        size_t b = utf16_to_utf8(s + i, w, NULL, 0);
-        if (k + b > n - 1) break;
-        utf16_to_utf8(s + i, w, buf + k, b);
-        k += b;
-        i += w - 1;
-    }
+    utf16_to_utf8(s, wlen(s), buf, n - 1, &k);
     buf[k] = 0;
     return buf;
 }
 
-/* UTF-8 copy in low memory (low_free it) */
 char *wtoutf8_alloc(const wchar *s)
 {
-    size_t n = s ? utf16_to_utf8(s, wlen(s), NULL, 0) : 0;
+    size_t n = utf16_to_utf8(s, wlen(s), NULL, 0, NULL);
     char *b = low_alloc(n + 1);
-    if (b && s) utf16_to_utf8(s, wlen(s), b, n);
+    utf16_to_utf8(s, wlen(s), b, n, NULL);
     return b;
 }
 
@@ -310,34 +264,30 @@ int WideCharToMultiByte(uint32_t cp, uint32_t flags, const wchar *w, int cw, cha
     (void)cp; (void)flags; (void)defchar;
     if (!w || cw == 0 || cw < -1 || cb < 0) { last_error = 87; return 0; }
     size_t n = cw == -1 ? wlen(w) + 1 : (size_t)cw;
-    size_t need = utf16_to_utf8(w, n, NULL, 0);
+    size_t need = utf16_to_utf8(w, n, cb ? out : NULL, (size_t)cb, NULL);
     if (useddef) *useddef = 0;
-    if (cb == 0) return (int)need;
-    utf16_to_utf8(w, n, out, cb);
-    if (need > (size_t)cb) { last_error = 122; return 0; }
+    if (cb && need > (size_t)cb) { last_error = 122; return 0; }
     return (int)need;
 }
 
-/* critical sections: +0 of the 24-byte struct holds a 4-byte pointer to a recursive mutex */
+/* a critical section (24 bytes) holds at +0 a 4-byte pointer to a recursive mutex */
 static pthread_mutex_t cslock = PTHREAD_MUTEX_INITIALIZER;
 
 static pthread_mutex_t *cs_mutex(void *cs, int create)
 {
-    uint32_t *f = cs;
-    if (!*f && create) {
+    if (!U32(cs, 0) && create) {
         pthread_mutex_lock(&cslock);
-        if (!*f) {
+        if (!U32(cs, 0)) {
             pthread_mutex_t *m = low_alloc(sizeof *m);
             pthread_mutexattr_t a;
             pthread_mutexattr_init(&a);
             pthread_mutexattr_settype(&a, PTHREAD_MUTEX_RECURSIVE);
             pthread_mutex_init(m, &a);
-            pthread_mutexattr_destroy(&a);
-            *f = (uint32_t)P(m);
+            U32(cs, 0) = (uint32_t)P(m);
         }
         pthread_mutex_unlock(&cslock);
     }
-    return PTR(*f);
+    return PTR(U32(cs, 0));
 }
 
 int InitializeCriticalSectionAndSpinCount(void *cs, uint32_t spin)
@@ -347,56 +297,43 @@ int InitializeCriticalSectionAndSpinCount(void *cs, uint32_t spin)
     return cs_mutex(cs, 1) != NULL;
 }
 void EnterCriticalSection(void *cs) { pthread_mutex_lock(cs_mutex(cs, 1)); }
-void LeaveCriticalSection(void *cs)
-{
-    pthread_mutex_t *m = cs_mutex(cs, 0);
-    if (m) pthread_mutex_unlock(m);
-}
+void LeaveCriticalSection(void *cs) { if (cs_mutex(cs, 0)) pthread_mutex_unlock(cs_mutex(cs, 0)); }
 void DeleteCriticalSection(void *cs)
 {
     pthread_mutex_t *m = cs_mutex(cs, 0);
-    if (!m) return;
-    pthread_mutex_destroy(m);
-    low_free(m);
-    *(uint32_t *)cs = 0;
+    if (m) pthread_mutex_destroy(m), low_free(m);
+    U32(cs, 0) = 0;
 }
 
 /* handles: low-memory records for events and named mutexes */
 #define HMAGIC 0x48414E44u
 enum { H_MUTEX = 1, H_EVENT };
-struct hobj {
-    uint32_t magic, kind;
-    int fd, manual, signaled;
-    pthread_mutex_t m;
-    pthread_cond_t c;
-};
+struct hobj { uint32_t magic, kind; int fd, manual, signaled; pthread_mutex_t m; pthread_cond_t c; };
 
 static struct hobj *hget(void *h)
 {
     struct hobj *o = h;
-    return low_block(h) && o->magic == HMAGIC ? o : NULL;
+    if (low_block(h) && o->magic == HMAGIC) return o;
+    last_error = 6;                              /* ERROR_INVALID_HANDLE */
+    return NULL;
 }
 
 void *event_create(int manual, int initial)
 {
     struct hobj *o = low_alloc(sizeof *o);
     pthread_condattr_t a;
-    o->magic = HMAGIC;
-    o->kind = H_EVENT;
-    o->manual = manual != 0;
-    o->signaled = initial != 0;
+    *o = (struct hobj){ HMAGIC, H_EVENT, -1, manual != 0, initial != 0 };
     pthread_mutex_init(&o->m, NULL);
     pthread_condattr_init(&a);
     pthread_condattr_setclock(&a, CLOCK_MONOTONIC);
     pthread_cond_init(&o->c, &a);
-    pthread_condattr_destroy(&a);
     return o;
 }
 
 int SetEvent(void *h)
 {
     struct hobj *o = hget(h);
-    if (!o || o->kind != H_EVENT) { last_error = 6; return 0; }
+    if (!o || o->kind != H_EVENT) return 0;
     pthread_mutex_lock(&o->m);
     o->signaled = 1;
     if (o->manual) pthread_cond_broadcast(&o->c); else pthread_cond_signal(&o->c);
@@ -407,57 +344,51 @@ int SetEvent(void *h)
 uint32_t WaitForSingleObject(void *h, uint32_t ms)
 {
     struct hobj *o = hget(h);
-    if (!o) { last_error = 6; return 0xFFFFFFFFu; }
-    if (o->kind != H_EVENT) return 0;
     struct timespec end;
+    if (!o) return 0xFFFFFFFFu;                  /* WAIT_FAILED */
+    if (o->kind != H_EVENT) return 0;
     clock_gettime(CLOCK_MONOTONIC, &end);
-    end.tv_sec += ms / 1000;
-    end.tv_nsec += (long)(ms % 1000) * 1000000;
-    if (end.tv_nsec >= 1000000000) { end.tv_sec++; end.tv_nsec -= 1000000000; }
+    end.tv_sec += ms / 1000 + (end.tv_nsec + (long)(ms % 1000) * 1000000) / 1000000000;
+    end.tv_nsec = (end.tv_nsec + (long)(ms % 1000) * 1000000) % 1000000000;
     pthread_mutex_lock(&o->m);
     while (!o->signaled) {
         if (ms == 0xFFFFFFFFu) pthread_cond_wait(&o->c, &o->m);
-        else if (pthread_cond_timedwait(&o->c, &o->m, &end) == ETIMEDOUT && !o->signaled) break;
+        else if (pthread_cond_timedwait(&o->c, &o->m, &end) == ETIMEDOUT) break;
     }
     int got = o->signaled;
-    if (got && !o->manual) o->signaled = 0;
+    if (!o->manual) o->signaled = 0;
     pthread_mutex_unlock(&o->m);
-    return got ? 0 : 258;
+    return got ? 0 : 258;                        /* WAIT_OBJECT_0, WAIT_TIMEOUT */
 }
 
-/* a named mutex that other processes see: an flock'ed file in the temp directory */
+/* a named mutex other processes see: an flock'ed file named after it in the temp directory */
 void *CreateMutexW(void *sa, int initialOwner, const wchar *name)
 {
-    (void)sa; (void)initialOwner;
+    char n[200], path[PATH_MAX];
+    const char *tmp = getenv("TMPDIR");
     struct hobj *o = low_alloc(sizeof *o);
-    o->magic = HMAGIC;
-    o->kind = H_MUTEX;
-    o->fd = -1;
+    (void)sa; (void)initialOwner;
+    *o = (struct hobj){ HMAGIC, H_MUTEX, -1 };
     last_error = 0;
     if (!name) return o;
-    char n[256], path[PATH_MAX];
-    const char *tmp = getenv("TMPDIR");
-    wtoutf8(name, n, sizeof n);
-    for (char *c = n; *c; c++)
-        if (!((*c >= 'a' && *c <= 'z') || (*c >= 'A' && *c <= 'Z') || (*c >= '0' && *c <= '9') || *c == '.' || *c == '-'))
-            *c = '_';
+    for (char *c = wtoutf8(name, n, sizeof n); *c; c++)
+        if (!(*c == '.' || *c == '-' || (*c >= '0' && *c <= '9') || ((*c | 32) >= 'a' && (*c | 32) <= 'z'))) *c = '_';
     snprintf(path, sizeof path, "%s/%s.mutex", tmp && *tmp ? tmp : "/tmp", n);
-    o->fd = open(path, O_RDWR | O_CREAT | O_CLOEXEC, 0666);
-    if (o->fd < 0) {
+    if ((o->fd = open(path, O_RDWR | O_CREAT | O_CLOEXEC, 0666)) < 0) {
         last_error = errno == EACCES ? 5 : 3;
         low_free(o);
         return NULL;
     }
-    if (flock(o->fd, LOCK_EX | LOCK_NB) != 0) last_error = 183;   /* ERROR_ALREADY_EXISTS */
+    if (flock(o->fd, LOCK_EX | LOCK_NB)) last_error = 183;   /* ERROR_ALREADY_EXISTS */
     return o;
 }
 
 int CloseHandle(void *h)
 {
     struct hobj *o = hget(h);
-    if (!o) { last_error = 6; return 0; }
-    if (o->kind == H_MUTEX && o->fd >= 0) close(o->fd);
-    if (o->kind == H_EVENT) { pthread_cond_destroy(&o->c); pthread_mutex_destroy(&o->m); }
+    if (!o) return 0;
+    if (o->fd >= 0) close(o->fd);
+    if (o->kind == H_EVENT) pthread_cond_destroy(&o->c), pthread_mutex_destroy(&o->m);
     o->magic = 0;
     low_free(o);
     return 1;
@@ -465,37 +396,28 @@ int CloseHandle(void *h)
 
 void *GetModuleHandleW(const wchar *name) { (void)name; return (void *)(uintptr_t)0x00400000; }
 
-/* the running .exe: the first argument of the command line ending in ".exe", made absolute */
+/* the running .exe: the first command-line argument ending in ".exe", made absolute */
 uint32_t GetModuleFileNameW(void *module, wchar *buf, uint32_t size)
 {
-    (void)module;
-    char cmd[8192], path[PATH_MAX], full[PATH_MAX];
-    path[0] = 0;
+    char cmd[8192], path[PATH_MAX] = "";
     int fd = open("/proc/self/cmdline", O_RDONLY);
     ssize_t n = fd >= 0 ? read(fd, cmd, sizeof cmd - 1) : -1;
+    (void)module;
     if (fd >= 0) close(fd);
-    for (ssize_t i = 0; n > 0 && i < n; i += strlen(cmd + i) + 1) {
+    for (ssize_t i = 0, l; n > 0 && i < n; i += l + 1) {
         cmd[n] = 0;
-        size_t l = strlen(cmd + i);
-        if (l > 4 && !strcasecmp(cmd + i + l - 4, ".exe")) {
-            if (cmd[i] == '/') snprintf(path, sizeof path, "%s", cmd + i);
-            else if (getcwd(full, sizeof full)) snprintf(path, sizeof path, "%s/%s", full, cmd + i);
-            break;
+        l = (ssize_t)strlen(cmd + i);
+        if (l <= 4 || strcasecmp(cmd + i + l - 4, ".exe")) continue;
+        if (!realpath(cmd + i, path)) {
+            size_t k = cmd[i] == '/' || !getcwd(path, sizeof path) ? 0 : strlen(path);
+            snprintf(path + k, sizeof path - k, "%s%s", k ? "/" : "", cmd + i);
         }
+        break;
     }
-    if (!path[0]) {
-        ssize_t k = readlink("/proc/self/exe", path, sizeof path - 1);
-        path[k > 0 ? k : 0] = 0;
-    }
-    if (realpath(path, full)) snprintf(path, sizeof path, "%s", full);
+    if (!path[0] && readlink("/proc/self/exe", path, sizeof path - 1) < 0) path[0] = 0;
     if (!buf || !size) { last_error = 122; return 0; }
     size_t need = utf8_to_utf16(path, buf, size - 1);
-    if (need >= size) {
-        buf[size - 1] = 0;
-        last_error = 122;
-        return size;
-    }
-    buf[need] = 0;
-    last_error = 0;
-    return (uint32_t)need;
+    last_error = need >= size ? 122 : 0;         /* too small: cut, and the size returned */
+    buf[need >= size ? size - 1 : need] = 0;
+    return need >= size ? size : (uint32_t)need;
 }

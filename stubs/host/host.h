@@ -7,7 +7,7 @@
  * the toolkit's server, items and browser. It draws nothing and talks to no OPC client: the
  * console (stdin) plays the person and the client.
  *
- * This header is the contract between the host and the program (src/*.cs).
+ * This header is the contract between the host and the program (the C# files in src).
  *
  * Memory: every object the program sees lives below 2 GB (mmap MAP_32BIT), since the program keeps
  * pointers in 4-byte fields. Pointers cross as 32-bit values.
@@ -93,6 +93,7 @@ void host_set_last_error(uint32_t e);
 
 /* ui.c: windows, dialogs, the console */
 int console_loop(void *modalDialog);         /* runs until the dialog ends or input ends */
+const wchar *res_string(int id);             /* a string-table text, 0 if none (host memory) */
 /* toolkit.c: the `opc ...` console commands; returns 0 if the line is not one */
 int toolkit_console(const char *line);
 void toolkit_print_state(void);

@@ -210,6 +210,7 @@ static int map_dispatch(uint8_t *p, uint32_t msg, uint32_t wp, int32_t lp, int *
 
 void DialogOnOK(void *p);
 void DialogOnCancel(void *p);
+int DialogOnInitDialog(void *p);
 
 static void call_ok_cancel(uint8_t *p, int cancel)
 {
@@ -232,10 +233,8 @@ static int route(Win *w, uint32_t msg, uint32_t wp, int32_t lp)
             call_ok_cancel(p, wp == 2);
             return 0;
         }
-        if (msg == WM_CLOSE) {
-            call_ok_cancel(p, 1);
-            return 0;
-        }
+        if (msg == WM_CLOSE) /* as the dialog manager does: IDCANCEL, through the map first */
+            return win_send(w, WM_COMMAND, 2, 0);
     }
     if (msg == WM_COMMAND) {
         uint8_t *ms = AfxGetModuleState();
@@ -290,7 +289,7 @@ static Posted *qhead, *qtail;
 
 int PostMessageW(void *hwnd, uint32_t msg, uint32_t wp, int32_t lp)
 {
-    Posted *m = malloc(sizeof *m);
+    Posted *m = low_alloc(sizeof *m);
     if (!m) return 0;
     m->hwnd = U32(hwnd);
     m->msg = msg;
@@ -315,7 +314,7 @@ static void deliver_posted(void)
     while (m) {
         Posted *next = m->next;
         if (m->msg) win_send(win_of(m->hwnd), m->msg, m->wp, m->lp);
-        free(m);
+        low_free(m);
         m = next;
     }
 }
@@ -696,7 +695,7 @@ static void print_items(Win *t, Item *par, int depth)
 {
     char buf[1024];
     for (Item *i = par->first; i; i = i->next) {
-        printf("    %s%*s%s\n", t->sel == i ? "* " : "  ", 2 * depth, "", wtoutf8(i->text, buf, sizeof buf));
+        printf("    %*s%s%s\n", 2 * depth, "", t->sel == i ? "* " : "", wtoutf8(i->text, buf, sizeof buf));
         print_items(t, i, depth + 1);
     }
 }

@@ -43,7 +43,7 @@ typedef struct { uint32_t id, flags; wchar *text; Menu *popup; } MItem;
 struct Menu {
     uint32_t magic;
     int n, cap, destroyed;
-    MItem *items;          /* C heap: the program never sees it */
+    MItem *items;
     int def;               /* default item: an id, or a position when defpos */
     int defpos;
     uint8_t *cmenu;        /* the CMenu handed out by MenuFromHandle */
@@ -51,6 +51,17 @@ struct Menu {
 };
 static Menu *menus;
 static pthread_mutex_t menu_lock = PTHREAD_MUTEX_INITIALIZER;
+
+/* Host memory only (the core's free() is the program's): a grown copy of an array. */
+static void *regrow(void *old, size_t oldn, size_t newn)
+{
+    void *p = low_alloc(newn);
+    if (old) {
+        memcpy(p, old, oldn);
+        low_free(old);
+    }
+    return p;
+}
 
 static Menu *menu_new(void)
 {
@@ -79,7 +90,7 @@ static void menu_add(Menu *m, uint32_t flags, uint32_t id, const wchar *text, Me
 {
     if (m->n == m->cap) {
         m->cap = m->cap ? m->cap * 2 : 8;
-        m->items = realloc(m->items, m->cap * sizeof *m->items);
+        m->items = regrow(m->items, m->n * sizeof *m->items, m->cap * sizeof *m->items);
     }
     MItem *it = &m->items[m->n++];
     it->flags = flags;
@@ -117,7 +128,7 @@ static void menu_print(const Menu *m, int depth)
 }
 
 /* ---- the resource file ---- */
-typedef struct { char cls[16]; int id; wchar *text; } RCtl;
+typedef struct { char cls[32]; int id; wchar *text; } RCtl;
 typedef struct { int id; wchar *title; int n, cap; RCtl *ctl; } RDlg;
 typedef struct { int id; wchar *text; } RStr;
 typedef struct { int id; Menu *menu; } RMenu;
@@ -128,7 +139,7 @@ static RMenu *rmenus; static int nrmenu;
 static int *icons; static int nicon;
 static pthread_once_t res_once = PTHREAD_ONCE_INIT;
 
-#define GROW(arr, n) (arr = realloc(arr, ((n) + 1) * sizeof *(arr)), &(arr)[(n)++])
+#define GROW(arr, n) (arr = regrow(arr, (n) * sizeof *(arr), ((n) + 1) * sizeof *(arr)), &(arr)[(n)++])
 
 /* Reads a quoted text at *s into out (UTF-8); returns 0 if there is none. */
 static int parse_text(char **s, char *out, size_t n)
@@ -217,7 +228,7 @@ static void res_read(void)
             if (!parse_text(&s, text, sizeof text)) text[0] = 0;
             if (dlg->n == dlg->cap) {
                 dlg->cap = dlg->cap ? dlg->cap * 2 : 8;
-                dlg->ctl = realloc(dlg->ctl, dlg->cap * sizeof *dlg->ctl);
+                dlg->ctl = regrow(dlg->ctl, dlg->n * sizeof *dlg->ctl, dlg->cap * sizeof *dlg->ctl);
             }
             RCtl *c = &dlg->ctl[dlg->n++];
             snprintf(c->cls, sizeof c->cls, "%s", word);
@@ -546,7 +557,11 @@ uint32_t RegisterWindowMessageW(const wchar *name)
     wtoutf8(name, buf, sizeof buf);
     pthread_mutex_lock(&msg_lock);
     for (i = 0; i < nmsgnames && strcasecmp(msgnames[i], buf) != 0; i++) {}
-    if (i == nmsgnames) *GROW(msgnames, nmsgnames) = strdup(buf);
+    if (i == nmsgnames) {
+        char *copy = low_alloc(strlen(buf) + 1);
+        strcpy(copy, buf);
+        *GROW(msgnames, nmsgnames) = copy;
+    }
     pthread_mutex_unlock(&msg_lock);
     return 0xC000u + (uint32_t)i;
 }
