@@ -82,13 +82,13 @@ void low_free(void *p)
 void *new(uint32_t n)                          /* EntryPoint "new": operator new */
 {
     void *p = low_alloc(n);
-    if (!p) { fprintf(stderr, "host: operator new(%u) failed\n", n); abort(); }
+    if (!p) host_die("operator new failed", NULL);
     return p;
 }
 void delete(void *p) { low_free(p); }
-void deleteSized(void *p, uint32_t n) { (void)n; low_free(p); }
+void deleteSized(void *p, uint32_t n) { low_free(p); }
 void DeleteArray(void *p) { low_free(p); }
-void DeleteArraySized(void *p, uint32_t n) { (void)n; low_free(p); }
+void DeleteArraySized(void *p, uint32_t n) { low_free(p); }
 void *AllocateMemory(uint32_t n) { return low_alloc(n); }
 void free(void *p) { low_free(p); }            /* the program's free: only host memory reaches it */
 void *LocalFree(void *p) { low_free(p); return NULL; }
@@ -261,7 +261,6 @@ void Sleep(uint32_t ms)
 int WideCharToMultiByte(uint32_t cp, uint32_t flags, const wchar *w, int cw, char *out, int cb,
                         const char *defchar, int *useddef)
 {
-    (void)cp; (void)flags; (void)defchar;
     if (!w || cw == 0 || cw < -1 || cb < 0) { last_error = 87; return 0; }
     size_t n = cw == -1 ? wlen(w) + 1 : (size_t)cw;
     size_t need = utf16_to_utf8(w, n, cb ? out : NULL, (size_t)cb, NULL);
@@ -292,7 +291,6 @@ static pthread_mutex_t *cs_mutex(void *cs, int create)
 
 int InitializeCriticalSectionAndSpinCount(void *cs, uint32_t spin)
 {
-    (void)spin;
     memset(cs, 0, 24);
     return cs_mutex(cs, 1) != NULL;
 }
@@ -367,7 +365,6 @@ void *CreateMutexW(void *sa, int initialOwner, const wchar *name)
     char n[200], path[PATH_MAX];
     const char *tmp = getenv("TMPDIR");
     struct hobj *o = low_alloc(sizeof *o);
-    (void)sa; (void)initialOwner;
     *o = (struct hobj){ HMAGIC, H_MUTEX, -1 };
     last_error = 0;
     if (!name) return o;
@@ -394,7 +391,7 @@ int CloseHandle(void *h)
     return 1;
 }
 
-void *GetModuleHandleW(const wchar *name) { (void)name; return (void *)(uintptr_t)0x00400000; }
+void *GetModuleHandleW(const wchar *name) { return (void *)(uintptr_t)0x00400000; }
 
 /* the running .exe: the first command-line argument ending in ".exe", made absolute */
 uint32_t GetModuleFileNameW(void *module, wchar *buf, uint32_t size)
@@ -402,7 +399,6 @@ uint32_t GetModuleFileNameW(void *module, wchar *buf, uint32_t size)
     char cmd[8192], path[PATH_MAX] = "";
     int fd = open("/proc/self/cmdline", O_RDONLY);
     ssize_t n = fd >= 0 ? read(fd, cmd, sizeof cmd - 1) : -1;
-    (void)module;
     if (fd >= 0) close(fd);
     for (ssize_t i = 0, l; n > 0 && i < n; i += l + 1) {
         cmd[n] = 0;

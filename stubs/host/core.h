@@ -6,6 +6,7 @@
 #define U32(p, off) (*(uint32_t *)((char *)(p) + (off)))
 #define SIG(argc, ret) ((argc) * 3 + (ret))
 
+__attribute__((noreturn)) void host_die(const char *what, const char *detail);  /* print, abort */
 int low_block(const void *p);                 /* 1 if p starts a live low_alloc block */
 /* n UTF-16 units to UTF-8: writes whole characters while they fit in cap, *done = bytes written;
    returns the bytes the whole text needs */

@@ -12,7 +12,7 @@
 #include <time.h>
 #include <unistd.h>
 
-__attribute__((noreturn)) static void die(const char *what, const char *detail)
+void host_die(const char *what, const char *detail)
 {
     fflush(stdout);
     fprintf(stderr, "host: %s%s%s\n", what, detail ? ": " : "", detail ? detail : "");
@@ -108,21 +108,20 @@ int64_t _time64(int64_t *t)
 
 static __thread int err_no;
 int *_errno(void) { return &err_no; }
-void _invalid_parameter_noinfo(void) { die("invalid parameter passed to a C runtime function", NULL); }
+void _invalid_parameter_noinfo(void) { host_die("invalid parameter passed to a C runtime function", NULL); }
 void _invalid_parameter_noinfo_noreturn(void) { _invalid_parameter_noinfo(); }
-void abort(void) { die("abort() called", NULL); }
-void terminate(void) { die("terminate() called", NULL); }
+void abort(void) { host_die("abort() called", NULL); }
+void terminate(void) { host_die("terminate() called", NULL); }
 void _cexit(void) { }
-void ThrowLengthError(const char *msg) { die("std::length_error", msg); }
-void ThrowOutOfRange(const char *msg) { die("std::out_of_range", msg); }
-void _CxxThrowException(void *obj, void *info) { (void)obj; (void)info; die("C++ exception thrown", NULL); }
+void ThrowLengthError(const char *msg) { host_die("std::length_error", msg); }
+void ThrowOutOfRange(const char *msg) { host_die("std::out_of_range", msg); }
+void _CxxThrowException(void *obj, void *info) { host_die("C++ exception thrown", NULL); }
 
 /* ---- ole32, OLEAUT32 ---- */
 
-int CoInitialize(void *r) { (void)r; return 0; }
+int CoInitialize(void *r) { return 0; }
 int CoInitializeSecurity(void *a, int b, void *c, void *d, uint32_t e, uint32_t f, void *g, uint32_t h, void *i)
 {
-    (void)a; (void)b; (void)c; (void)d; (void)e; (void)f; (void)g; (void)h; (void)i;
     return 0;
 }
 void CoUninitialize(void) { }
@@ -165,38 +164,27 @@ int VariantCopy(void *dst, const void *src)
     return 0;
 }
 
-/* OLE dates: days since 1899-12-30 (a negative date keeps its time as a positive fraction) */
-static long days_from_civil(long y, long m, long d)
-{
-    y -= m <= 2;
-    long era = (y >= 0 ? y : y - 399) / 400, yoe = y - era * 400;
-    long doy = (153 * (m + (m > 2 ? -3 : 9)) + 2) / 5 + d - 1;
-    return era * 146097 + yoe * 365 + yoe / 4 - yoe / 100 + doy - 719468 + 25569;
-}
-
-/* SYSTEMTIME: year, month, weekday, day, hour, minute, second, ms (ignored, as Windows does) */
+/* OLE dates: days since 1899-12-30, a negative date keeping its time of day as a positive
+   fraction. SYSTEMTIME: year, month, weekday, day, hour, minute, second, ms (ignored, as in Windows) */
 int SystemTimeToVariantTime(const uint16_t *st, double *out)
 {
     if (!st || !out || st[0] < 100 || st[0] > 9999 || st[1] < 1 || st[1] > 12 || st[3] < 1 || st[3] > 31) return 0;
-    long days = days_from_civil(st[0], st[1], st[3]);
+    struct tm t = { .tm_year = st[0] - 1900, .tm_mon = st[1] - 1, .tm_mday = st[3] };
+    long days = (long)(timegm(&t) / 86400) + 25569;
     double frac = (st[4] * 3600 + st[5] * 60 + st[6]) / 86400.0;
     *out = days >= 0 ? days + frac : days - frac;
     return 1;
 }
 
-int VariantTimeToSystemTime(double t, uint16_t *st)
+int VariantTimeToSystemTime(double d, uint16_t *st)
 {
-    if (!st || t < -657434.0 || t > 2958465.999) return 0;
-    long z = (long)t + 693899, secs = (long)((t < 0 ? (long)t - t : t - (long)t) * 86400.0 + 0.5);
-    if (secs >= 86400) secs -= 86400, z++;
-    st[2] = (uint16_t)((z + 3) % 7);             /* z: days since 0000-03-01, a Wednesday */
-    long era = z / 146097, doe = z - era * 146097;
-    long yoe = (doe - doe / 1460 + doe / 36524 - doe / 146096) / 365, doy = doe - (365 * yoe + yoe / 4 - yoe / 100);
-    long mp = (5 * doy + 2) / 153, m = mp + (mp < 10 ? 3 : -9);
-    st[0] = (uint16_t)(yoe + era * 400 + (m <= 2));
-    st[1] = (uint16_t)m;
-    st[3] = (uint16_t)(doy - (153 * mp + 2) / 5 + 1);
-    st[4] = secs / 3600; st[5] = secs / 60 % 60; st[6] = secs % 60; st[7] = 0;
+    struct tm g;
+    if (!st || d < -657434.0 || d > 2958465.999) return 0;
+    long days = (long)d, secs = (long)((d < 0 ? days - d : d - days) * 86400.0 + 0.5);
+    time_t t = (time_t)(days - 25569) * 86400 + secs;
+    gmtime_r(&t, &g);
+    uint16_t v[8] = { g.tm_year + 1900, g.tm_mon + 1, g.tm_wday, g.tm_mday, g.tm_hour, g.tm_min, g.tm_sec, 0 };
+    memcpy(st, v, 16);
     return 1;
 }
 
@@ -209,6 +197,6 @@ uint32_t timeGetDevCaps(uint32_t *caps, uint32_t size)
     caps[1] = 1000000;
     return 0;
 }
-uint32_t timeBeginPeriod(uint32_t ms) { (void)ms; return 0; }
-uint32_t timeEndPeriod(uint32_t ms) { (void)ms; return 0; }
-int InitCommonControlsEx(void *icc) { (void)icc; return 1; }
+uint32_t timeBeginPeriod(uint32_t ms) { return 0; }
+uint32_t timeEndPeriod(uint32_t ms) { return 0; }
+int InitCommonControlsEx(void *icc) { return 1; }

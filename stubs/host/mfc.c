@@ -11,20 +11,10 @@
 #include <glob.h>
 #include <limits.h>
 #include <pthread.h>
-#include <signal.h>
 #include <stdio.h>
 #include <string.h>
 #include <sys/stat.h>
 #include <unistd.h>
-
-__attribute__((noreturn)) static void fatal(const char *what)
-{
-    fflush(stdout);
-    fprintf(stderr, "host: %s\n", what);
-    fflush(stderr);
-    raise(SIGABRT);
-    _exit(134);
-}
 
 /* ---- CStringW: +0 points at the text; its length and capacity (UTF-16 units) sit before it ---- */
 
@@ -75,7 +65,7 @@ static void s_append(void *p, const wchar *s, size_t n)
 }
 
 void *ConstructString(void *p) { pthread_once(&nil_once, nil_make); U32(p, 0) = (uint32_t)P(nil); return p; }
-void *ConstructStringMgr(void *p, void *mgr) { (void)mgr; return ConstructString(p); }
+void *ConstructStringMgr(void *p, void *mgr) { return ConstructString(p); }
 void *ConstructStringCopy(void *p, const void *src) { s_set(p, text(src), LEN(text(src)), 0); return p; }
 /* a pointer below 64K is a string resource id, as in MFC */
 void *ConstructStringW(void *p, const wchar *s)
@@ -189,7 +179,6 @@ void StringConcatenate(void *dst, const wchar *t1, int n1, const wchar *t2, int 
 void *StringGetManager(void *p)
 {
     static void *mgr;
-    (void)p;
     return mgr ? mgr : (mgr = low_alloc(16));
 }
 
@@ -219,19 +208,19 @@ int LoadStringResource(void *p, uint16_t id) { return LoadStringId(p, id); }
 
 /* ---- exceptions ---- */
 
-void AfxThrowInvalidArgException(void) { fatal("CInvalidArgException thrown"); }
-void AfxThrowMemoryException(void) { fatal("CMemoryException thrown"); }
+void AfxThrowInvalidArgException(void) { host_die("CInvalidArgException thrown", NULL); }
+void AfxThrowMemoryException(void) { host_die("CMemoryException thrown", NULL); }
 void AfxThrowOleException(int hr)
 {
     char b[64];
     snprintf(b, sizeof b, "COleException thrown (0x%08X)", (unsigned)hr);
-    fatal(b);
+    host_die(b, NULL);
 }
 void AfxThrowArchiveException(int cause, const wchar *name)
 {
     char b[300], n[200];
     snprintf(b, sizeof b, "CArchiveException thrown (cause %d, %s)", cause, wtoutf8(name, n, sizeof n));
-    fatal(b);
+    host_die(b, NULL);
 }
 
 /* CException: +4 auto-delete */
@@ -239,7 +228,6 @@ void *ExceptionConstruct(void *p) { U32(p, 4) = 1; return p; }
 void ExceptionDelete(void *p) { if (p && (int32_t)U32(p, 4) > 0 && low_block(p)) low_free(p); }
 int ExceptionReportError(void *p, uint32_t type, uint32_t msgId)
 {
-    (void)p; (void)type;
     fprintf(stderr, "host: an exception was reported (message %u)\n", msgId);
     return 1;
 }
@@ -285,7 +273,7 @@ void PtrListDestruct(void *p) { PtrListRemoveAll(p); }
 
 /* ---- sync objects: +4 the handle; CCriticalSection keeps its critical section at +8 ---- */
 
-void *SyncObjectConstruct(void *p, const wchar *name) { (void)name; U32(p, 4) = 0; return p; }
+void *SyncObjectConstruct(void *p, const wchar *name) { U32(p, 4) = 0; return p; }
 void SyncObjectDestruct(void *p)
 {
     if (U32(p, 4)) CloseHandle(PTR(U32(p, 4)));
@@ -294,7 +282,6 @@ void SyncObjectDestruct(void *p)
 
 void *EventConstruct(void *p, int initiallyOwn, int manualReset, const wchar *name, void *sa)
 {
-    (void)name; (void)sa;
     U32(p, 4) = (uint32_t)P(event_create(manualReset, initiallyOwn));
     return p;
 }
@@ -394,7 +381,6 @@ int FileFindFindFile(void *p, const wchar *pattern, uint32_t flags)
 {
     char pat[PATH_MAX];
     glob_t g;
-    (void)flags;
     FileFindClose(p);
     size_t l = strlen(pattern ? upath(pattern, pat) : strcpy(pat, "*"));
     if (l >= 3 && !strcmp(pat + l - 3, "*.*")) pat[l - 2] = 0;  /* "*.*" is every file */
@@ -426,7 +412,6 @@ int FileGetStatus(const wchar *path, void *st, void *tm)
 {
     char f[PATH_MAX];
     struct stat s;
-    (void)tm;
     if (stat(upath(path, f), &s)) return 0;
     int64_t v[4] = { s.st_ctime, s.st_mtime, s.st_atime, s.st_size };
     memcpy(st, v, 32);
@@ -438,13 +423,11 @@ int FileGetStatus(const wchar *path, void *st, void *tm)
 void FileRename(const wchar *from, const wchar *to, void *tm)
 {
     char a[PATH_MAX], b[PATH_MAX];
-    (void)tm;
     if (rename(upath(from, a), upath(to, b))) fprintf(stderr, "host: CFile::Rename %s: %s\n", a, strerror(errno));
 }
 void FileRemove(const wchar *path, void *tm)
 {
     char a[PATH_MAX];
-    (void)tm;
     if (unlink(upath(path, a))) fprintf(stderr, "host: CFile::Remove %s: %s\n", a, strerror(errno));
 }
 
@@ -459,7 +442,6 @@ void *AfxGetThread(void) { pthread_once(&app_once, app_init); return thread; }
 
 void *WinAppExConstruct(void *p, int resourceSmartUpdate)
 {
-    (void)resourceSmartUpdate;
     memset((char *)p + 4, 0, 284);
     U32(AfxGetModuleState(), 4) = (uint32_t)P(p);
     return p;
@@ -470,10 +452,10 @@ void WinAppExDestruct(void *p)
     low_free(registry_key);
     registry_key = NULL;
 }
-int WinAppInitInstance(void *p) { (void)p; return 1; }
-void WinAppCleanup(void *p) { (void)p; }
-void SetRegistryKey(void *p, const wchar *company) { (void)p; low_free(registry_key); registry_key = wdup(company); }
-void AfxEnableControlContainer(void *mgr) { (void)mgr; }
+int WinAppInitInstance(void *p) { return 1; }
+void WinAppCleanup(void *p) { }
+void SetRegistryKey(void *p, const wchar *company) { low_free(registry_key); registry_key = wdup(company); }
+void AfxEnableControlContainer(void *mgr) { }
 void *ComModuleConstruct(void *p) { return p; }
-void ComModuleTerm(void *p) { (void)p; }
-void ComModuleDestruct(void *p) { (void)p; }
+void ComModuleTerm(void *p) { }
+void ComModuleDestruct(void *p) { }

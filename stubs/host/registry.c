@@ -165,7 +165,6 @@ static int key_exists(const char *path)
 int RegOpenKeyExW(void *hKey, const wchar *sub, uint32_t opts, uint32_t sam, void **out)
 {
     char path[KEYMAX];
-    (void)opts; (void)sam;
     if (!out) return 87;
     *out = NULL;
     if (!key_path(hKey, sub, path)) return 6;
@@ -214,7 +213,6 @@ int RegQueryValueExW(void *hKey, const wchar *name, uint32_t *reserved, uint32_t
     char path[KEYMAX], n[512];
     struct reg r;
     int rc = 2;
-    (void)reserved;
     if (!key_path(hKey, NULL, path)) return 6;
     if (data && !size) return 87;
     reg_load(&r, 0);
@@ -236,7 +234,6 @@ int RegQueryValueExW(void *hKey, const wchar *name, uint32_t *reserved, uint32_t
 int RegSetValueExW(void *hKey, const wchar *name, uint32_t reserved, uint32_t type, const unsigned char *data, uint32_t size)
 {
     char path[KEYMAX], n[512], tn[16], *text;
-    (void)reserved;
     if (!key_path(hKey, NULL, path)) return 6;
     if (type < 12 && *tnames[type]) strcpy(tn, tnames[type]);
     else snprintf(tn, sizeof tn, "%u", type);
