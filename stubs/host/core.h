@@ -6,6 +6,7 @@
 #define U32(p, off) (*(uint32_t *)((char *)(p) + (off)))
 #define SIG(argc, ret) ((argc) * 3 + (ret))
 
+#pragma GCC visibility push(hidden)          /* not exported from the library */
 __attribute__((noreturn)) void host_die(const char *what, const char *detail);  /* print, abort */
 int low_block(const void *p);                 /* 1 if p starts a live low_alloc block */
 /* n UTF-16 units to UTF-8: writes whole characters while they fit in cap, *done = bytes written;
@@ -16,6 +17,7 @@ char *wtoutf8_alloc(const wchar *s);          /* low_alloc'ed UTF-8 copy */
 void *event_create(int manual, int initial);
 int reg_put(const char *key, const char *name, const char *type, const char *data);
 int reg_remove(const char *key, const char *name);
+#pragma GCC visibility pop
 
 /* exports used inside the host */
 int CloseHandle(void *h);
