@@ -465,11 +465,18 @@ internal partial class Module1
     /// The application's setting, whether it starts with the user's session: the value named
     /// ImpactOPCServer under the current user's Run key, holding the program's path.
     /// </summary>
+    internal const string RunKey = "Software\\Microsoft\\Windows\\CurrentVersion\\Run";
+
     internal static unsafe bool aen(int app)
     {
         HKEY__* key = null;
         uint size = 0;
-        bool found = RegOpenKeyExW((HKEY__*)(-2147483647), Text("Software\\Microsoft\\Windows\\CurrentVersion\\Run"), 0u, 0x20019u, &key) == 0 && RegQueryValueExW(key, Text("ImpactOPCServer"), null, null, null, &size) == 0;
+        bool found;
+        fixed (char* run = RunKey)
+        fixed (char* name = "ImpactOPCServer")
+        {
+            found = RegOpenKeyExW((HKEY__*)(-2147483647), (ushort*)run, 0u, 0x20019u, &key) == 0 && RegQueryValueExW(key, (ushort*)name, null, null, null, &size) == 0;
+        }
         if (key != null)
         {
             RegCloseKey(key);
@@ -480,17 +487,21 @@ internal partial class Module1
     internal static unsafe void aen(int app, bool value)
     {
         ATL.CRegKey* key = (ATL.CRegKey*)@new(8u);
-        if (RegOpenKeyExW((HKEY__*)(-2147483647), Text("Software\\Microsoft\\Windows\\CurrentVersion\\Run"), 0u, 0x20006u, (HKEY__**)key) == 0)
+        ushort* path = stackalloc ushort[260];
+        fixed (char* run = RunKey)
+        fixed (char* name = "ImpactOPCServer")
         {
-            if (value)
+            if (RegOpenKeyExW((HKEY__*)(-2147483647), (ushort*)run, 0u, 0x20006u, (HKEY__**)key) == 0)
             {
-                ushort* path = (ushort*)@new(520u);
-                GetModuleFileNameW(null, path, 260u);
-                RegKeySetStringValue(key, Text("ImpactOPCServer"), path, 1u);
-            }
-            else
-            {
-                RegDeleteValueW((HKEY__*)(*(int*)key), Text("ImpactOPCServer"));
+                if (value)
+                {
+                    GetModuleFileNameW(null, path, 260u);
+                    RegKeySetStringValue(key, (ushort*)name, path, 1u);
+                }
+                else
+                {
+                    RegDeleteValueW((HKEY__*)(*(int*)key), (ushort*)name);
+                }
             }
         }
         RegKeyClose(key);
@@ -558,7 +569,10 @@ internal partial class Module1
         _ftime64_s((__timeb64*)time);
         _localtime64_s((tm*)local, time);
         string line = string.Format("{0:D4}-{1:D2}-{2:D2} {3:D2}:{4:D2}:{5:D2}.{6:D3} {7}\n", local[5] + 1900, local[4] + 1, local[3], local[2], local[1], local[0], *(ushort*)((nint)time + 8), new string((char*)text));
-        StdioFileWriteString((CStdioFile*)((nint)p + 32), Text(line));
+        fixed (char* chars = line)
+        {
+            StdioFileWriteString((CStdioFile*)((nint)p + 32), (ushort*)chars);
+        }
         CriticalSectionUnlock((CCriticalSection*)p);
     }
 
