@@ -189,16 +189,7 @@ internal partial class Module1
     /// </summary>
     internal static unsafe CItemNode* ajo(CItemTree* p, CDerivedItem* pItem, ushort* pszName, CItemNode* hInsertAfter)
     {
-        CItemNode* node = ItemNodeNew(p, pItem, pszName, null);
-        int* link = hInsertAfter == null ? (int*)((nint)p + 4) : (int*)((nint)hInsertAfter + 12);
-        *(int*)((nint)node + 16) = (int)hInsertAfter;
-        *(int*)((nint)node + 12) = *link;
-        if (*link != 0)
-        {
-            *(int*)(*link + 16) = (int)node;
-        }
-        *link = (int)node;
-        return node;
+        return ItemNodeLink(ItemNodeNew(p, pItem, pszName, null), hInsertAfter, (int*)((nint)p + 4), null);
     }
 
     /// <summary>
@@ -207,17 +198,25 @@ internal partial class Module1
     /// </summary>
     internal static unsafe CItemNode* ajp(CItemTree* p, CDerivedItem* pItem, ushort* pszName, CItemNode* hParent, CItemNode* hInsertAfter)
     {
-        CItemNode* node = ItemNodeNew(p, pItem, pszName, hParent);
-        int* link = hInsertAfter == null ? (int*)((nint)hParent + 20) : (int*)((nint)hInsertAfter + 12);
+        return ItemNodeLink(ItemNodeNew(p, pItem, pszName, hParent), hInsertAfter, (int*)((nint)hParent + 20), (int*)((nint)hParent + 24));
+    }
+
+    /// <summary>
+    /// Links node after hInsertAfter, or first through the link at first; a node that ends the
+    /// row is stored at last when the row keeps its last node.
+    /// </summary>
+    internal static unsafe CItemNode* ItemNodeLink(CItemNode* node, CItemNode* hInsertAfter, int* first, int* last)
+    {
+        int* link = hInsertAfter == null ? first : (int*)((nint)hInsertAfter + 12);
         *(int*)((nint)node + 16) = (int)hInsertAfter;
         *(int*)((nint)node + 12) = *link;
         if (*link != 0)
         {
             *(int*)(*link + 16) = (int)node;
         }
-        else
+        else if (last != null)
         {
-            *(int*)((nint)hParent + 24) = (int)node;
+            *last = (int)node;
         }
         *link = (int)node;
         return node;

@@ -94,20 +94,12 @@ internal partial class Module1
                 yu((std.wstring*)((nint)found + 28), (ushort*)address, (uint)device.Address.Length);
             }
             std.tool_input_list* inputs = (std.tool_input_list*)NodeListValConstruct((std.node_list_val*)((nint)found + 204));
-            uint head = (uint)(*(int*)inputs);
             for (int i = 0; i < device.OPCToolInputs.Length; i++)
             {
-                uint node = (uint)aal((std.node_list_val*)inputs, (int)head, *(int*)(head + 4));
-                WStringTidyInit((std.wstring*)(node + 8));
                 fixed (char* name = device.OPCToolInputs[i].Name)
                 {
-                    yu((std.wstring*)(node + 8), (ushort*)name, (uint)device.OPCToolInputs[i].Name.Length);
+                    ToolInputListAppend(inputs, (ushort*)name, (uint)device.OPCToolInputs[i].Name.Length, device.OPCToolInputs[i].DataType, i);
                 }
-                *(int*)(node + 32) = device.OPCToolInputs[i].DataType;
-                *(int*)(node + 36) = i;
-                *(int*)(*(int*)(head + 4)) = (int)node;
-                *(int*)(head + 4) = (int)node;
-                *(int*)((nint)inputs + 4) = *(int*)((nint)inputs + 4) + 1;
             }
             CriticalSectionLock(lockObject, uint.MaxValue);
             uint listHead = (uint)(*(int*)((nint)app + 300));

@@ -189,18 +189,27 @@ internal partial class Module1
             return p;
         }
         ToolInputListClear(p);
-        uint head = (uint)(*(int*)p);
         uint rightHead = (uint)(*(int*)_Right);
         for (uint item = (uint)(*(int*)rightHead); item != rightHead; item = (uint)(*(int*)item))
         {
-            uint node = (uint)aal((std.node_list_val*)p, (int)head, *(int*)(head + 4));
-            yd(node + 8, (std.wstring*)(item + 8));
-            *(int*)(node + 32) = *(int*)(item + 32);
-            *(int*)(node + 36) = *(int*)(item + 36);
-            *(int*)(*(int*)(head + 4)) = (int)node;
-            *(int*)(head + 4) = (int)node;
-            *(int*)((nint)p + 4) = *(int*)((nint)p + 4) + 1;
+            ToolInputListAppend(p, WStringData((std.wstring*)(item + 8)), (uint)(*(int*)(item + 24)), *(int*)(item + 32), *(int*)(item + 36));
         }
         return p;
+    }
+
+    /// <summary>
+    /// Adds an input at the end of the list.
+    /// </summary>
+    internal static unsafe void ToolInputListAppend(std.tool_input_list* p, ushort* name, uint length, int type, int index)
+    {
+        uint head = (uint)(*(int*)p);
+        uint node = (uint)aal((std.node_list_val*)p, (int)head, *(int*)(head + 4));
+        WStringTidyInit((std.wstring*)(node + 8));
+        yu((std.wstring*)(node + 8), name, length);
+        *(int*)(node + 32) = type;
+        *(int*)(node + 36) = index;
+        *(int*)(*(int*)(head + 4)) = (int)node;
+        *(int*)(head + 4) = (int)node;
+        *(int*)((nint)p + 4) = *(int*)((nint)p + 4) + 1;
     }
 }
