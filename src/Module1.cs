@@ -3310,7 +3310,7 @@ internal partial class Module1
                         }
                         catch (OutOfMemoryException)
                         {
-                            IntPtr block = Marshal.ReAllocHGlobal(new IntPtr((void*)begin), new IntPtr(*(int*)__pexit_list_size * 4 + 8));
+                            IntPtr block = Marshal.ReAllocHGlobal(new IntPtr((void*)begin), new IntPtr(*(int*)__pexit_list_size * 4 + 16));
                             end = (delegate*<void>*)((nint)block.ToPointer() - (nint)begin + (nint)end);
                             begin = (delegate*<void>*)block.ToPointer();
                             *(int*)__pexit_list_size = *(int*)__pexit_list_size + 4;
