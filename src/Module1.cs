@@ -2882,7 +2882,7 @@ internal partial class Module1
     internal static bool NeedsInitialization()
     {
         int result;
-        if ((apf() && !wy) || (apg() && !xf && __scrt_current_native_startup_state == __scrt_native_startup_state.uninitialized))
+        if ((HasPerProcessInitializers() && !perProcessInitialized) || (HasNativeInitializers() && !nativeInitialized && __scrt_current_native_startup_state == __scrt_native_startup_state.uninitialized))
         {
             result = 1;
         }
@@ -2896,7 +2896,7 @@ internal partial class Module1
     [return: MarshalAs(UnmanagedType.U1)]
     internal static bool NeedsUninitialization()
     {
-        return ww;
+        return defaultDomainEntered;
     }
 
     internal static void ResetAppDomainInitialized()
@@ -2938,7 +2938,7 @@ internal partial class Module1
     internal unsafe static void InitializeDefaultAppDomain(LanguageSupport* p)
     {
         StringRootAssign((StringRoot*)p, "The C++ module failed to load while attempting to initialize the default appdomain.\n");
-        apj();
+        EnterDefaultDomain();
     }
 
     [SecurityCritical]
@@ -2957,20 +2957,20 @@ internal partial class Module1
 
     /// <summary>
     /// Exit callbacks run first. _cexit and the reset of the native startup state happen only when
-    /// xc is set, and xc is then cleared so they run once.
+    /// nativeInitializedByModule is set, and it is then cleared so they run once.
     /// </summary>
     [SecurityCritical]
     internal unsafe static int UninitializeDefaultDomain(void* cookie)
     {
         _exit_callback();
-        wy = false;
-        if (xc)
+        perProcessInitialized = false;
+        if (nativeInitializedByModule)
         {
             _cexit();
             __scrt_current_native_startup_state = __scrt_native_startup_state.uninitialized;
-            xc = false;
+            nativeInitializedByModule = false;
         }
-        xf = false;
+        nativeInitialized = false;
         return 0;
     }
 
@@ -2981,14 +2981,14 @@ internal partial class Module1
     {
         // Runs at most once: the exchange on uninitializeStarted lets only the first caller
         // through, and nothing happens while appDomainInitialized is 0. The caller whose decrement
-        // reaches zero also runs aqa.
+        // reaches zero also runs LeaveDefaultDomain.
         if (appDomainInitialized != 0 && Interlocked.Exchange(ref uninitializeStarted, 1) == 0)
         {
-            bool flag = Interlocked.Decrement(ref wz) == 0;
+            bool flag = Interlocked.Decrement(ref appDomainCount) == 0;
             UninitializeAppDomain();
             if (flag)
             {
-                aqa();
+                LeaveDefaultDomain();
             }
         }
     }
@@ -3004,11 +3004,11 @@ internal partial class Module1
     {
         try
         {
-            bool flag = Interlocked.Decrement(ref wz) == 0;
+            bool flag = Interlocked.Decrement(ref appDomainCount) == 0;
             UninitializeAppDomain();
             if (flag)
             {
-                aqa();
+                LeaveDefaultDomain();
             }
         }
         catch (Exception ex)
@@ -3057,10 +3057,10 @@ internal partial class Module1
             }
             finally
             {
-                Interlocked.Increment(ref wz);
+                Interlocked.Increment(ref appDomainCount);
                 flag = true;
             }
-            apx(p);
+            InitializeStages(p);
         }
         catch (Exception ex)
         {
@@ -3134,14 +3134,14 @@ internal partial class Module1
     }
 
     /// <summary>
-    /// lockHandle is cleared before aqm stores the new object.
+    /// lockHandle is cleared before StoreLockObject stores the new object.
     /// </summary>
     [DebuggerStepThrough]
     [SecurityCritical]
     internal unsafe static void SetLockObject(object value)
     {
         lockHandle = null;
-        aqm(value);
+        StoreLockObject(value);
     }
 
     [SecurityCritical]
@@ -3150,7 +3150,7 @@ internal partial class Module1
     internal static bool IsLockInitialized()
     {
         int result;
-        if (aqn() == null)
+        if (GetLockObject() == null)
         {
             result = 0;
         }
@@ -3177,7 +3177,7 @@ internal partial class Module1
     }
 
     /// <summary>
-    /// Dropping the last reference runs aqo.
+    /// Dropping the last reference runs FreeLockObject.
     /// </summary>
     [DebuggerStepThrough]
     [SecurityCritical]
@@ -3186,7 +3186,7 @@ internal partial class Module1
         lockRefCount = lockRefCount - 1;
         if (lockRefCount == 0)
         {
-            aqo();
+            FreeLockObject();
         }
     }
 
@@ -3194,14 +3194,14 @@ internal partial class Module1
     [DebuggerStepThrough]
     internal static void EnterLock()
     {
-        Monitor.Enter(aqn());
+        Monitor.Enter(GetLockObject());
     }
 
     [DebuggerStepThrough]
     [SecurityCritical]
     internal static void ExitLock()
     {
-        Monitor.Exit(aqn());
+        Monitor.Exit(GetLockObject());
     }
 
     /// <summary>
@@ -3353,9 +3353,9 @@ internal partial class Module1
         if (InitializeLock() == flag)
         {
             IntPtr intPtr = Marshal.AllocHGlobal(128);
-            xp = (delegate*<void>*)EncodePointer(intPtr.ToPointer());
-            xt = xp;
-            xq = 32u;
+            __onexitbegin_m = (delegate*<void>*)EncodePointer(intPtr.ToPointer());
+            __onexitend_m = __onexitbegin_m;
+            __exit_list_size_m = 32u;
             result = 1;
         }
         return result;

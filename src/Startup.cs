@@ -8,24 +8,27 @@ internal partial class Module1
     /// <summary>
     /// Appdomains that have loaded the module; the last one out uninitializes the default domain.
     /// </summary>
-    internal static int wz;
+    internal static int appDomainCount;
 
     /// <summary>
     /// Per-process initialization done (the process exit list exists).
     /// </summary>
-    internal static bool wy;
+    internal static bool perProcessInitialized;
 
     /// <summary>
-    /// Native initialization done; xc: done by this module, so _cexit runs at the end.
+    /// Native initialization done.
     /// </summary>
-    internal static bool xf;
+    internal static bool nativeInitialized;
 
-    internal static bool xc;
+    /// <summary>
+    /// Native initialization done by this module, so _cexit runs at the end.
+    /// </summary>
+    internal static bool nativeInitializedByModule;
 
     /// <summary>
     /// The default domain entered its initialization, so it is uninitialized at the end.
     /// </summary>
-    internal static bool ww;
+    internal static bool defaultDomainEntered;
 
     internal static __scrt_native_startup_state __scrt_current_native_startup_state;
 
@@ -34,17 +37,17 @@ internal partial class Module1
     /// <summary>
     /// The process exit list: begin and end kept encoded, capacity in entries.
     /// </summary>
-    internal static unsafe void* xp;
+    internal static unsafe void* __onexitbegin_m;
 
-    internal static unsafe void* xt;
+    internal static unsafe void* __onexitend_m;
 
-    internal static uint xq;
+    internal static uint __exit_list_size_m;
 
     /// <summary>
     /// The staged initialization. Each stage names itself in the error text first, so a failure
     /// is reported with the stage it happened in.
     /// </summary>
-    internal unsafe static void apx(LanguageSupport* p)
+    internal unsafe static void InitializeStages(LanguageSupport* p)
     {
         StringRootAssign((StringRoot*)p, "The C++ module failed to load during vtable initialization.\n");
         initializedVtables = Progress.Started;
@@ -57,20 +60,20 @@ internal partial class Module1
         }
         StringRootAssign((StringRoot*)p, "The C++ module failed to load during native initialization.\n");
         initializedNative = Progress.Started;
-        if (apg() && !xf)
+        if (HasNativeInitializers() && !nativeInitialized)
         {
             __scrt_current_native_startup_state = __scrt_native_startup_state.initializing;
-            xc = true;
+            nativeInitializedByModule = true;
             __scrt_current_native_startup_state = __scrt_native_startup_state.initialized;
-            xf = true;
+            nativeInitialized = true;
         }
         initializedNative = Progress.Finished;
         StringRootAssign((StringRoot*)p, "The C++ module failed to load during process initialization.\n");
         initializedPerProcess = Progress.Started;
-        if (apf() && !wy)
+        if (HasPerProcessInitializers() && !perProcessInitialized)
         {
             _initatexit_m();
-            wy = true;
+            perProcessInitialized = true;
         }
         initializedPerProcess = Progress.Finished;
         StringRootAssign((StringRoot*)p, "The C++ module failed to load during appdomain initialization.\n");
@@ -87,18 +90,18 @@ internal partial class Module1
     /// <summary>
     /// The default domain enters once, while it still needs its native or per-process part.
     /// </summary>
-    internal static void apj()
+    internal static void EnterDefaultDomain()
     {
         if (NeedsInitialization())
         {
-            ww = true;
+            defaultDomainEntered = true;
         }
     }
 
     /// <summary>
     /// The module has per-process initializers (its process exit list).
     /// </summary>
-    internal static bool apf()
+    internal static bool HasPerProcessInitializers()
     {
         return true;
     }
@@ -106,12 +109,12 @@ internal partial class Module1
     /// <summary>
     /// The module has native initializers.
     /// </summary>
-    internal static bool apg()
+    internal static bool HasNativeInitializers()
     {
         return true;
     }
 
-    internal unsafe static void aqa()
+    internal unsafe static void LeaveDefaultDomain()
     {
         if (NeedsUninitialization())
         {
@@ -121,9 +124,9 @@ internal partial class Module1
 
     internal unsafe static int _atexit_m(delegate*<void> func)
     {
-        fixed (uint* size = &xq)
-        fixed (void** end = &xt)
-        fixed (void** begin = &xp)
+        fixed (uint* size = &__exit_list_size_m)
+        fixed (void** end = &__onexitend_m)
+        fixed (void** begin = &__onexitbegin_m)
         {
             return _atexit_helper(func, size, end, begin);
         }
@@ -131,12 +134,12 @@ internal partial class Module1
 
     internal unsafe static void _exit_callback()
     {
-        fixed (void** end = &xt)
-        fixed (void** begin = &xp)
+        fixed (void** end = &__onexitend_m)
+        fixed (void** begin = &__onexitbegin_m)
         {
             ExitListRun(begin, end);
         }
-        xq = 0;
+        __exit_list_size_m = 0;
     }
 
     internal unsafe static void _app_exit_callback()
@@ -173,12 +176,12 @@ internal partial class Module1
     }
 
     [SecurityCritical]
-    internal unsafe static void aqm(object value)
+    internal unsafe static void StoreLockObject(object value)
     {
         lockHandle = GCHandle.ToIntPtr(GCHandle.Alloc(value)).ToPointer();
     }
 
-    internal static object aqn()
+    internal static object GetLockObject()
     {
         ValueType handle = GetLockHandle();
         if (handle == null)
@@ -188,7 +191,7 @@ internal partial class Module1
         return ((GCHandle)handle).Target;
     }
 
-    internal unsafe static void aqo()
+    internal unsafe static void FreeLockObject()
     {
         ValueType handle = GetLockHandle();
         if (handle != null)

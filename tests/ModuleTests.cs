@@ -25,7 +25,7 @@ public unsafe class ModuleTests
         {
             Assert.Equal(0, Module1._atexit_m(i % 3 == 0 ? &Exit0 : i % 3 == 1 ? &Exit1 : &Exit2));
         }
-        Assert.Equal(64u, Module1.xq);
+        Assert.Equal(64u, Module1.__exit_list_size_m);
         Module1.DomainUnload(null, null);
         Module1.DomainUnload(null, null);
         List<int> expected = new List<int>();
@@ -36,7 +36,7 @@ public unsafe class ModuleTests
         Assert.Equal(expected, ran);
         // anf and acr ran after the later entries: the settings and browser tables are gone.
         Assert.True(Module1.browserVtable == null && Module1.settingsVtable == null);
-        Assert.True(Module1.xp == null);
+        Assert.True(Module1.__onexitbegin_m == null);
     }
 
     [Fact]
@@ -47,9 +47,9 @@ public unsafe class ModuleTests
         Module1.lockHandle = null;
         Module1.lockRefCount = 0;
         Assert.True(Module1.InitializeLock());
-        object first = Module1.aqn();
+        object first = Module1.GetLockObject();
         Assert.True(Module1.InitializeLock());
-        Assert.Same(first, Module1.aqn());
+        Assert.Same(first, Module1.GetLockObject());
         Module1.ReleaseLock();
         Assert.True(Module1.IsLockInitialized());
         Module1.ReleaseLock();
