@@ -12,8 +12,8 @@ internal partial class Module1
     internal static unsafe OPCCapableImpact* ajt(OPCCapableImpact* p, OPCCapableImpact* _Right)
     {
         VisionDeviceRootConstruct((VisionDeviceRoot*)p, (VisionDeviceRoot*)_Right);
-        yd((uint)p + 4, (std.wstring*)((nint)_Right + 4));
-        yd((uint)p + 28, (std.wstring*)((nint)_Right + 28));
+        WStringCopyConstruct((uint)p + 4, (std.wstring*)((nint)_Right + 4));
+        WStringCopyConstruct((uint)p + 28, (std.wstring*)((nint)_Right + 28));
         NodeListValConstruct((std.node_list_val*)((nint)p + 204));
         CapableImpactSetToolInputs(p, (std.tool_input_list*)((nint)_Right + 204));
         return p;

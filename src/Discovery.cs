@@ -90,8 +90,8 @@ internal partial class Module1
             fixed (char* name = device.Name)
             fixed (char* address = device.Address)
             {
-                yu((std.wstring*)((nint)found + 4), (ushort*)name, (uint)device.Name.Length);
-                yu((std.wstring*)((nint)found + 28), (ushort*)address, (uint)device.Address.Length);
+                WStringAssignChars((std.wstring*)((nint)found + 4), (ushort*)name, (uint)device.Name.Length);
+                WStringAssignChars((std.wstring*)((nint)found + 28), (ushort*)address, (uint)device.Address.Length);
             }
             std.tool_input_list* inputs = (std.tool_input_list*)NodeListValConstruct((std.node_list_val*)((nint)found + 204));
             for (int i = 0; i < device.OPCToolInputs.Length; i++)

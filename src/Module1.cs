@@ -1369,26 +1369,26 @@ internal partial class Module1
 
     /// <summary>
     /// +4 is the end of the used elements and +8 the end of storage. When they differ there is
-    /// room: yd is called and the end moves on by one 24-byte element. Otherwise aao is called with
-    /// the same position and source.
+    /// room: WStringCopyConstruct is called and the end moves on by one 24-byte element. Otherwise
+    /// WStringVectorGrowInsert is called with the same position and source.
     /// </summary>
     internal static unsafe void WStringVectorPushBack(std.wstring_vector* p, std.wstring* r)
     {
         uint num = (uint)(*(int*)((nint)p + 4));
         if (*(int*)((nint)p + 8) != (int)num)
         {
-            yd(num, r);
+            WStringCopyConstruct(num, r);
             *(int*)((nint)p + 4) = *(int*)((nint)p + 4) + 24;
         }
         else
         {
-            aao(p, num, r);
+            WStringVectorGrowInsert(p, num, r);
         }
     }
 
     internal static unsafe void WStringVectorDestruct(std.wstring_vector* p)
     {
-        aab(p);
+        WStringVectorTidy(p);
     }
 
     /// <summary>
@@ -1439,17 +1439,17 @@ internal partial class Module1
 
     internal static unsafe void ToolInputListDestruct(std.tool_input_list* p)
     {
-        aai(p);
+        ToolInputListDestructBase(p);
     }
 
     /// <summary>
-    /// Both fields are zeroed first; the head pointer is then replaced by what aal returns.
+    /// Both fields are zeroed first; the head pointer is then replaced by what NodeListNewNode returns.
     /// </summary>
     internal static unsafe std.node_list_val* NodeListValConstruct(std.node_list_val* p)
     {
         *(int*)p = 0;
         *(int*)((nint)p + 4) = 0;
-        *(int*)p = (int)aal(p, 0, 0);
+        *(int*)p = (int)NodeListNewNode(p, 0, 0);
         return p;
     }
 
@@ -2106,7 +2106,7 @@ internal partial class Module1
         {
             text = (ushort*)(*(int*)_Right);
         }
-        return abc(p, text, (uint)(*(int*)((nint)_Right + 16)));
+        return WStringAppendChars(p, text, (uint)(*(int*)((nint)_Right + 16)));
     }
 
     /// <summary>
@@ -2456,7 +2456,7 @@ internal partial class Module1
     /// </summary>
     internal static unsafe void CapableImpactSetToolInputs(OPCCapableImpact* p, std.tool_input_list* opcToolInputList)
     {
-        aki((std.tool_input_list*)((nint)p + 204), opcToolInputList);
+        ToolInputListAssign((std.tool_input_list*)((nint)p + 204), opcToolInputList);
     }
 
     /// <summary>
@@ -2527,7 +2527,7 @@ internal partial class Module1
 
     /// <summary>
     /// Self-assignment is skipped. Otherwise _Right's text (inline or heap) and its length are
-    /// passed to yu.
+    /// passed to WStringAssignChars.
     /// </summary>
     internal static unsafe std.wstring* WStringAssign(std.wstring* p, std.wstring* _Right)
     {
@@ -2538,7 +2538,7 @@ internal partial class Module1
             {
                 text = (ushort*)(*(int*)_Right);
             }
-            yu(p, text, (uint)(*(int*)((nint)_Right + 16)));
+            WStringAssignChars(p, text, (uint)(*(int*)((nint)_Right + 16)));
         }
         return p;
     }

@@ -20,18 +20,18 @@ internal partial class Module1
     /// <summary>
     /// Copy-constructs a wstring at the address _Where from _Right.
     /// </summary>
-    internal static unsafe void yd(uint _Where, std.wstring* _Right)
+    internal static unsafe void WStringCopyConstruct(uint _Where, std.wstring* _Right)
     {
         std.wstring* p = (std.wstring*)_Where;
         WStringTidyInit(p);
-        yu(p, WStringData(_Right), (uint)(*(int*)((nint)_Right + 16)));
+        WStringAssignChars(p, WStringData(_Right), (uint)(*(int*)((nint)_Right + 16)));
     }
 
     /// <summary>
     /// Assigns _Count units of _Ptr. Text that fits the capacity at +20 is copied in place;
     /// otherwise a buffer of at least half as much again is allocated and the old one freed.
     /// </summary>
-    internal static unsafe std.wstring* yu(std.wstring* p, ushort* _Ptr, uint _Count)
+    internal static unsafe std.wstring* WStringAssignChars(std.wstring* p, ushort* _Ptr, uint _Count)
     {
         uint capacity = (uint)(*(int*)((nint)p + 20));
         if (_Count > capacity)
@@ -66,7 +66,7 @@ internal partial class Module1
     /// <summary>
     /// Appends _Count units of _Ptr, through a temporary copy so that _Ptr may point into p.
     /// </summary>
-    internal static unsafe std.wstring* abc(std.wstring* p, ushort* _Ptr, uint _Count)
+    internal static unsafe std.wstring* WStringAppendChars(std.wstring* p, ushort* _Ptr, uint _Count)
     {
         uint size = (uint)(*(int*)((nint)p + 16));
         if (_Count > WStringMaxSize(p) - size)
@@ -76,7 +76,7 @@ internal partial class Module1
         ushort* text = (ushort*)@new((size + _Count + 1) * 2);
         memmove(text, WStringData(p), size * 2);
         memmove(text + size, _Ptr, _Count * 2);
-        yu(p, text, size + _Count);
+        WStringAssignChars(p, text, size + _Count);
         delete(text);
         return p;
     }
@@ -85,7 +85,7 @@ internal partial class Module1
     /// Grows the vector's storage (+0 first, +4 end of elements, +8 end of storage) and inserts a
     /// copy of _Val at _Where. Elements are copied into the new storage and the old ones freed.
     /// </summary>
-    internal static unsafe void aao(std.wstring_vector* p, uint _Where, std.wstring* _Val)
+    internal static unsafe void WStringVectorGrowInsert(std.wstring_vector* p, uint _Where, std.wstring* _Val)
     {
         uint first = (uint)(*(int*)p);
         uint last = (uint)(*(int*)((nint)p + 4));
@@ -97,12 +97,12 @@ internal partial class Module1
         uint capacity = WStringVectorCalculateGrowth(p, size + 1);
         uint storage = (uint)WStringVectorAllocate(null, capacity);
         uint index = (_Where - first) / 24u;
-        yd(storage + index * 24u, _Val);
+        WStringCopyConstruct(storage + index * 24u, _Val);
         for (uint i = 0; i < size; i++)
         {
-            yd(storage + (i < index ? i : i + 1) * 24u, (std.wstring*)(first + i * 24u));
+            WStringCopyConstruct(storage + (i < index ? i : i + 1) * 24u, (std.wstring*)(first + i * 24u));
         }
-        aab(p);
+        WStringVectorTidy(p);
         *(int*)p = (int)storage;
         *(int*)((nint)p + 4) = (int)(storage + (size + 1) * 24u);
         *(int*)((nint)p + 8) = (int)(storage + capacity * 24u);
@@ -111,7 +111,7 @@ internal partial class Module1
     /// <summary>
     /// Destroys the elements, frees the storage and leaves the vector empty.
     /// </summary>
-    internal static unsafe void aab(std.wstring_vector* p)
+    internal static unsafe void WStringVectorTidy(std.wstring_vector* p)
     {
         uint first = (uint)(*(int*)p);
         if (first == 0)
@@ -142,7 +142,7 @@ internal partial class Module1
     /// A new list node of 44 bytes; a null link points the node at itself (the head of an empty
     /// list).
     /// </summary>
-    internal static unsafe std.node_list_node* aal(std.node_list_val* p, int _Next, int _Prev)
+    internal static unsafe std.node_list_node* NodeListNewNode(std.node_list_val* p, int _Next, int _Prev)
     {
         std.node_list_node* node = NodeListAllocate(null, 1u);
         *(int*)node = _Next != 0 ? _Next : (int)node;
@@ -153,7 +153,7 @@ internal partial class Module1
     /// <summary>
     /// The tool input list's destructor: the elements, then the head node.
     /// </summary>
-    internal static unsafe void aai(std.tool_input_list* p)
+    internal static unsafe void ToolInputListDestructBase(std.tool_input_list* p)
     {
         ToolInputListClear(p);
         NodeListFreeHead((std.node_list_val*)p);
@@ -182,7 +182,7 @@ internal partial class Module1
     /// <summary>
     /// List assignment: the old elements go, then each of _Right's is copied to the end.
     /// </summary>
-    internal static unsafe std.tool_input_list* aki(std.tool_input_list* p, std.tool_input_list* _Right)
+    internal static unsafe std.tool_input_list* ToolInputListAssign(std.tool_input_list* p, std.tool_input_list* _Right)
     {
         if (p == _Right)
         {
@@ -203,9 +203,9 @@ internal partial class Module1
     internal static unsafe void ToolInputListAppend(std.tool_input_list* p, ushort* name, uint length, int type, int index)
     {
         uint head = (uint)(*(int*)p);
-        uint node = (uint)aal((std.node_list_val*)p, (int)head, *(int*)(head + 4));
+        uint node = (uint)NodeListNewNode((std.node_list_val*)p, (int)head, *(int*)(head + 4));
         WStringTidyInit((std.wstring*)(node + 8));
-        yu((std.wstring*)(node + 8), name, length);
+        WStringAssignChars((std.wstring*)(node + 8), name, length);
         *(int*)(node + 32) = type;
         *(int*)(node + 36) = index;
         *(int*)(*(int*)(head + 4)) = (int)node;

@@ -16,7 +16,7 @@ public unsafe class WStringTests
     {
         std.wstring* p = (std.wstring*)Module1.@new(24u);
         Module1.WStringTidyInit(p);
-        Module1.yu(p, Chars(text), (uint)text.Length);
+        Module1.WStringAssignChars(p, Chars(text), (uint)text.Length);
         return p;
     }
 
@@ -45,7 +45,7 @@ public unsafe class WStringTests
         Module1.WStringAppend(p, New(" and longer"));
         Assert.Equal("short and longer", Text(p));
         Assert.True(*(int*)((nint)p + 20) >= 16);
-        Module1.abc(p, Module1.WStringData(p), 5u);
+        Module1.WStringAppendChars(p, Module1.WStringData(p), 5u);
         Assert.Equal("short and longershort", Text(p));
         Module1.WStringAssign(p, New("x"));
         Assert.Equal("x", Text(p));
