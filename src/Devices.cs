@@ -9,7 +9,7 @@ internal partial class Module1
     /// Copy-constructs an OPCCapableImpact (272 bytes: +0 VisionDeviceRoot, +4 name and +28
     /// address as wstrings, +204 the tool input list).
     /// </summary>
-    internal static unsafe OPCCapableImpact* ajt(OPCCapableImpact* p, OPCCapableImpact* _Right)
+    internal static unsafe OPCCapableImpact* CapableImpactConstruct(OPCCapableImpact* p, OPCCapableImpact* _Right)
     {
         VisionDeviceRootConstruct((VisionDeviceRoot*)p, (VisionDeviceRoot*)_Right);
         WStringCopyConstruct((uint)p + 4, (std.wstring*)((nint)_Right + 4));
@@ -19,7 +19,7 @@ internal partial class Module1
         return p;
     }
 
-    internal static unsafe void aju(OPCCapableImpact* p)
+    internal static unsafe void CapableImpactDestruct(OPCCapableImpact* p)
     {
         ToolInputListDestruct((std.tool_input_list*)((nint)p + 204));
         WStringDestruct((std.wstring*)((nint)p + 28));
@@ -51,7 +51,7 @@ internal partial class Module1
     /// bytes: +20 VARTYPE, +32 access rights, +48 the input's name, +52 its device) that exists
     /// already only gets its type set again when the input's type changed, and its device.
     /// </summary>
-    internal static unsafe void ala(OPCNamespace* p, CItemTree* tree, OPCCapableImpact* impact)
+    internal static unsafe void NamespaceAddImpactToTree(OPCNamespace* p, CItemTree* tree, OPCCapableImpact* impact)
     {
         ushort* deviceName = WStringData((std.wstring*)((nint)impact + 4));
         CItemNode* branch = ItemTreeInsertNode(tree, deviceName, null, (CItemNode*)(-65536), (CItemNode*)(-65535));
@@ -86,7 +86,7 @@ internal partial class Module1
     /// Reads the item's tool input from its device into the toolkit item: the value, good
     /// quality (192) and the time, or bad quality (0) when the device does not answer.
     /// </summary>
-    internal static unsafe ImpactErrorCode afm(ImpactOPCServerCallback* p, CTKItem* pItem)
+    internal static unsafe ImpactErrorCode CallbackReadItem(ImpactOPCServerCallback* p, CTKItem* pItem)
     {
         CDerivedItem* tag = ItemTreeFindItem((CItemTree*)(*(int*)((nint)p + 28) + 292), (ushort*)(*(int*)((nint)pItem + 4)));
         if (tag == null)
@@ -142,7 +142,7 @@ internal partial class Module1
     /// <summary>
     /// Finds a node by its fully qualified name, the names from the top joined by '.'.
     /// </summary>
-    internal static unsafe CItemNode* ajk(CItemTree* p, ushort* pszFQNodeName)
+    internal static unsafe CItemNode* ItemTreeFindNode(CItemTree* p, ushort* pszFQNodeName)
     {
         CItemNode* node = null;
         CItemNode* peer = ItemTreeGetRoot(p);
@@ -161,15 +161,15 @@ internal partial class Module1
         return node;
     }
 
-    internal static unsafe int ajm(CItemTree* p, CItemNode* hNode)
+    internal static unsafe int ItemTreeIsValidHandle(CItemTree* p, CItemNode* hNode)
     {
-        return ((nint)hNode == -65536 || (nint)hNode == -65535 || ajn(p, hNode) != 0) ? 1 : 0;
+        return ((nint)hNode == -65536 || (nint)hNode == -65535 || ItemTreeOwnsNode(p, hNode) != 0) ? 1 : 0;
     }
 
     /// <summary>
     /// A node (32 bytes) keeps the tree it belongs to at +0.
     /// </summary>
-    internal static unsafe int ajn(CItemTree* p, CItemNode* hNode)
+    internal static unsafe int ItemTreeOwnsNode(CItemTree* p, CItemNode* hNode)
     {
         return (hNode != null && *(int*)hNode == (int)p) ? 1 : 0;
     }
@@ -187,7 +187,7 @@ internal partial class Module1
     /// <summary>
     /// Links a new node after hInsertAfter among the top-level nodes; null puts it first.
     /// </summary>
-    internal static unsafe CItemNode* ajo(CItemTree* p, CDerivedItem* pItem, ushort* pszName, CItemNode* hInsertAfter)
+    internal static unsafe CItemNode* ItemTreeInsertRootNode(CItemTree* p, CDerivedItem* pItem, ushort* pszName, CItemNode* hInsertAfter)
     {
         return ItemNodeLink(ItemNodeNew(p, pItem, pszName, null), hInsertAfter, (int*)((nint)p + 4), null);
     }
@@ -196,7 +196,7 @@ internal partial class Module1
     /// Links a new node after hInsertAfter among hParent's children (+20 first, +24 last); null
     /// puts it first.
     /// </summary>
-    internal static unsafe CItemNode* ajp(CItemTree* p, CDerivedItem* pItem, ushort* pszName, CItemNode* hParent, CItemNode* hInsertAfter)
+    internal static unsafe CItemNode* ItemTreeInsertChildNode(CItemTree* p, CDerivedItem* pItem, ushort* pszName, CItemNode* hParent, CItemNode* hInsertAfter)
     {
         return ItemNodeLink(ItemNodeNew(p, pItem, pszName, hParent), hInsertAfter, (int*)((nint)hParent + 20), (int*)((nint)hParent + 24));
     }
@@ -239,7 +239,7 @@ internal partial class Module1
     /// Constructs the 572-byte browser over the tree: +4 the tree, +8 the current branch (0 at the
     /// top), +12 the first node at the position, +16 the browse type, +544 the flat list.
     /// </summary>
-    internal static unsafe CHierBrowser* aby(CHierBrowser* p, CItemTree* pTree)
+    internal static unsafe CHierBrowser* HierBrowserConstruct(CHierBrowser* p, CItemTree* pTree)
     {
         BrowserConstruct((CTKBrowser*)p);
         *(int*)p = (int)browserVtable;
@@ -254,7 +254,7 @@ internal partial class Module1
     /// <summary>
     /// Fills the flat list at +544 with the item ID of every leaf, depth first.
     /// </summary>
-    internal static unsafe void acm(CHierBrowser* p)
+    internal static unsafe void HierBrowserFillFlatList(CHierBrowser* p)
     {
         HierBrowserClearList(p);
         CItemTree* tree = (CItemTree*)(*(int*)((nint)p + 4));
@@ -369,7 +369,7 @@ internal partial class Module1
     /// </summary>
     internal static unsafe int* browserVtable;
 
-    internal static unsafe void acr()
+    internal static unsafe void AtExitBrowser()
     {
         delete(browserVtable);
         browserVtable = null;

@@ -1364,7 +1364,7 @@ internal partial class Module1
 
     internal static unsafe void CapableImpactHolderDestruct(CapableImpactHolder* p)
     {
-        aju((OPCCapableImpact*)p);
+        CapableImpactDestruct((OPCCapableImpact*)p);
     }
 
     /// <summary>
@@ -1709,10 +1709,10 @@ internal partial class Module1
         {
             *(int*)((nint)p + 12) = (int)ItemTreeGetChild((CItemTree*)(*(int*)((nint)p + 4)), (CItemNode*)num);
         }
-        // acm runs after the position is reset, and only when the value at +16 is 3.
+        // HierBrowserFillFlatList runs after the position is reset, and only when the value at +16 is 3.
         if (*(int*)((nint)p + 16) == 3)
         {
-            acm(p);
+            HierBrowserFillFlatList(p);
         }
     }
 
@@ -1750,7 +1750,7 @@ internal partial class Module1
 
     internal static unsafe void RegisterAtExitBrowser()
     {
-        _atexit_m((delegate*<void>)(&acr));
+        _atexit_m((delegate*<void>)(&AtExitBrowser));
     }
 
     internal static unsafe void ImpactListDestruct(ImpactList* p)
@@ -1771,12 +1771,12 @@ internal partial class Module1
     }
 
     /// <summary>
-    /// The stored value starts at +8 of the 280-byte node and is passed to aju before the node is
-    /// freed with the size it was allocated with.
+    /// The stored value starts at +8 of the 280-byte node and is passed to CapableImpactDestruct
+    /// before the node is freed with the size it was allocated with.
     /// </summary>
     internal static unsafe void ImpactListFreeNode(std.impact_list* p, std.impact_list_node* _Pnode)
     {
-        aju((OPCCapableImpact*)((nint)_Pnode + 8));
+        CapableImpactDestruct((OPCCapableImpact*)((nint)_Pnode + 8));
         delete((void*)_Pnode, 280u);
     }
 
@@ -1807,7 +1807,7 @@ internal partial class Module1
 
     internal static unsafe void ImpactNodeConstruct(std.impact_node_allocator* __unnamed000, OPCCapableImpact* _Ptr, OPCCapableImpact* p)
     {
-        ajt(_Ptr, p);
+        CapableImpactConstruct(_Ptr, p);
     }
 
     /// <summary>
@@ -2013,12 +2013,12 @@ internal partial class Module1
     }
 
     /// <summary>
-    /// Only OPC_S_OK from afm maps to 0; any other code becomes 1.
+    /// Only OPC_S_OK from CallbackReadItem maps to 0; any other code becomes 1.
     /// </summary>
     internal static unsafe int CallbackUpdateItem(ImpactOPCServerCallback* p, CTKItem* pItem)
     {
         int result;
-        if (ImpactErrorCode.OPC_S_OK != afm(p, pItem))
+        if (ImpactErrorCode.OPC_S_OK != CallbackReadItem(p, pItem))
         {
             result = 1;
         }
@@ -2030,9 +2030,9 @@ internal partial class Module1
     }
 
     /// <summary>
-    /// Allocates the 572-byte browser and hands aby the namespace at +292 of the object referenced
-    /// at +28. If aby throws, flag stays false and the finally block releases the 572 bytes. A null
-    /// allocation returns null.
+    /// Allocates the 572-byte browser and hands HierBrowserConstruct the namespace at +292 of the
+    /// object referenced at +28. If HierBrowserConstruct throws, flag stays false and the finally
+    /// block releases the 572 bytes. A null allocation returns null.
     /// </summary>
     internal static unsafe CTKBrowser* CallbackCreateBrowser(ImpactOPCServerCallback* p)
     {
@@ -2044,7 +2044,7 @@ internal partial class Module1
             if (ptr != null)
             {
                 OPCNamespace* ptr3 = (OPCNamespace*)(*(int*)((nint)p + 28) + 292);
-                ptr2 = aby(ptr, (CItemTree*)ptr3);
+                ptr2 = HierBrowserConstruct(ptr, (CItemTree*)ptr3);
             }
             else
             {
@@ -2292,12 +2292,12 @@ internal partial class Module1
 
     /// <summary>
     /// A hParent of -65536 puts the new node at the top level; a hInsertAfter of -65535 asks for
-    /// the default position. Both handles must pass ajm first. A name already used among the
-    /// intended peers makes the call return null without inserting.
+    /// the default position. Both handles must pass ItemTreeIsValidHandle first. A name already
+    /// used among the intended peers makes the call return null without inserting.
     /// </summary>
     internal static unsafe CItemNode* ItemTreeInsertNode(CItemTree* p, ushort* pszName, CDerivedItem* pItem, CItemNode* hParent, CItemNode* hInsertAfter)
     {
-        if (ajm(p, hParent) != 0 && ajm(p, hInsertAfter) != 0)
+        if (ItemTreeIsValidHandle(p, hParent) != 0 && ItemTreeIsValidHandle(p, hInsertAfter) != 0)
         {
             CItemNode* ptr;
             CItemNode* ptr2;
@@ -2331,7 +2331,7 @@ internal partial class Module1
                 {
                     ptr2 = hInsertAfter;
                 }
-                ptr = ajo(p, pItem, pszName, ptr2);
+                ptr = ItemTreeInsertRootNode(p, pItem, pszName, ptr2);
             }
             else
             {
@@ -2349,7 +2349,7 @@ internal partial class Module1
                 {
                     ptr2 = hInsertAfter;
                 }
-                ptr = ajp(p, pItem, pszName, hParent, ptr2);
+                ptr = ItemTreeInsertChildNode(p, pItem, pszName, hParent, ptr2);
             }
             return ptr;
         }
@@ -2367,11 +2367,11 @@ internal partial class Module1
 
     /// <summary>
     /// Node links: +8 parent, +12 next sibling, +20 first child, +4 item. Each accessor returns
-    /// null when ajn rejects the handle.
+    /// null when ItemTreeOwnsNode rejects the handle.
     /// </summary>
     internal static unsafe CItemNode* ItemTreeGetNextSibling(CItemTree* p, CItemNode* hCurrentNode)
     {
-        if (ajn(p, hCurrentNode) != 0)
+        if (ItemTreeOwnsNode(p, hCurrentNode) != 0)
         {
             return (CItemNode*)(*(int*)((nint)hCurrentNode + 12));
         }
@@ -2380,7 +2380,7 @@ internal partial class Module1
 
     internal static unsafe CItemNode* ItemTreeGetChild(CItemTree* p, CItemNode* hCurrentNode)
     {
-        if (ajn(p, hCurrentNode) != 0)
+        if (ItemTreeOwnsNode(p, hCurrentNode) != 0)
         {
             return (CItemNode*)(*(int*)((nint)hCurrentNode + 20));
         }
@@ -2389,7 +2389,7 @@ internal partial class Module1
 
     internal static unsafe CItemNode* ItemTreeGetParent(CItemTree* p, CItemNode* hCurrentNode)
     {
-        if (ajn(p, hCurrentNode) != 0)
+        if (ItemTreeOwnsNode(p, hCurrentNode) != 0)
         {
             return (CItemNode*)(*(int*)((nint)hCurrentNode + 8));
         }
@@ -2398,7 +2398,7 @@ internal partial class Module1
 
     internal static unsafe CDerivedItem* ItemTreeGetItem(CItemTree* p, CItemNode* hCurrentNode)
     {
-        if (ajn(p, hCurrentNode) != 0)
+        if (ItemTreeOwnsNode(p, hCurrentNode) != 0)
         {
             return (CDerivedItem*)(*(int*)((nint)hCurrentNode + 4));
         }
@@ -2406,12 +2406,12 @@ internal partial class Module1
     }
 
     /// <summary>
-    /// Resolves the fully qualified name through ajk. Returns null when no node matches; otherwise
-    /// returns the item pointer at +4 of the node.
+    /// Resolves the fully qualified name through ItemTreeFindNode. Returns null when no node
+    /// matches; otherwise returns the item pointer at +4 of the node.
     /// </summary>
     internal static unsafe CDerivedItem* ItemTreeFindItem(CItemTree* p, ushort* pszFQNodeName)
     {
-        CItemNode* ptr = ajk(p, pszFQNodeName);
+        CItemNode* ptr = ItemTreeFindNode(p, pszFQNodeName);
         if (ptr == null)
         {
             return null;
@@ -2422,11 +2422,11 @@ internal partial class Module1
     /// <summary>
     /// Looks for an exact, case-sensitive name match. It first goes forward from hnPeerNode along
     /// the next links (+12), then backward from its previous sibling along +16, so each node in the
-    /// row is checked once. A peer rejected by ajn gives null.
+    /// row is checked once. A peer rejected by ItemTreeOwnsNode gives null.
     /// </summary>
     internal static unsafe CItemNode* ItemTreeFindPeer(CItemTree* p, ushort* pszNodeName, CItemNode* hnPeerNode)
     {
-        if (ajn(p, hnPeerNode) == 0)
+        if (ItemTreeOwnsNode(p, hnPeerNode) == 0)
         {
             return null;
         }
@@ -2545,7 +2545,7 @@ internal partial class Module1
 
     internal static unsafe void NamespaceAddImpact(OPCNamespace* p, OPCCapableImpact* impact)
     {
-        ala(p, (CItemTree*)p, impact);
+        NamespaceAddImpactToTree(p, (CItemTree*)p, impact);
     }
 
     /// <summary>
