@@ -56,7 +56,7 @@ internal partial class Module1
         }
     }
 
-    internal static unsafe AFX_MSGMAP* abw()
+    internal static unsafe AFX_MSGMAP* ExitDlgGetThisMessageMap()
     {
         if (exitMap == null)
         {
@@ -65,7 +65,7 @@ internal partial class Module1
         return exitMap;
     }
 
-    internal static unsafe AFX_MSGMAP* aea()
+    internal static unsafe AFX_MSGMAP* AppGetThisMessageMap()
     {
         if (appMap == null)
         {
@@ -79,12 +79,12 @@ internal partial class Module1
     /// changes, a click in the tree (1004), the refresh message, two ignored messages and the
     /// tray menu's commands.
     /// </summary>
-    internal static unsafe AFX_MSGMAP* agn()
+    internal static unsafe AFX_MSGMAP* DlgGetThisMessageMap()
     {
         if (dialogMap == null)
         {
             dialogMap = MessageMapNew(
-                0x112, 0, 0, 0, 2, Fn((delegate*<ImpactOPCServerDlg*, uint, int, void>)&agp),
+                0x112, 0, 0, 0, 2, Fn((delegate*<ImpactOPCServerDlg*, uint, int, void>)&DlgOnSysCommand),
                 0x0F, 0, 0, 0, 1, Fn((delegate*<ImpactOPCServerDlg*, void>)&DlgOnPaint),
                 0x37, 0, 0, 0, 6, Fn((delegate*<ImpactOPCServerDlg*, HICON__*>)&DlgOnQueryDragIcon),
                 0x10, 0, 0, 0, 1, Fn((delegate*<ImpactOPCServerDlg*, void>)&DlgOnClose),
@@ -101,7 +101,7 @@ internal partial class Module1
         return dialogMap;
     }
 
-    internal static unsafe AFX_MSGMAP* alp()
+    internal static unsafe AFX_MSGMAP* SettingsDialogGetThisMessageMap()
     {
         if (settingsMap == null)
         {
@@ -113,7 +113,7 @@ internal partial class Module1
     /// <summary>
     /// The tray window's one message: the icon's callback (WM_APP + 1).
     /// </summary>
-    internal static unsafe AFX_MSGMAP* aog()
+    internal static unsafe AFX_MSGMAP* SystemTrayGetThisMessageMap()
     {
         if (trayMap == null)
         {
@@ -214,7 +214,7 @@ internal partial class Module1
         if (registration != 0)
         {
             int hr = registration == 1 ? ServerInterfaceRegister(server, 0) : ServerInterfaceUnregister(server);
-            ahv(aht(), Text((registration == 1 ? "Registered the OPC server " : "Unregistered the OPC server ") + ToGuid(clsid).ToString("B") + ": 0x" + hr.ToString("X8")));
+            LoggerWrite(LoggerInstance(), Text((registration == 1 ? "Registered the OPC server " : "Unregistered the OPC server ") + ToGuid(clsid).ToString("B") + ": 0x" + hr.ToString("X8")));
         }
         else
         {
@@ -226,7 +226,7 @@ internal partial class Module1
             ServerInterfaceSetCallback(server, (CTKServerCallback*)callback);
             ServerInterfaceStart(server);
             ServerInterfaceSetState(server, tagOPCSERVERSTATE.OPC_STATUS_RUNNING);
-            ahv(aht(), Text("OPC server " + ToGuid(clsid).ToString("B") + " started"));
+            LoggerWrite(LoggerInstance(), Text("OPC server " + ToGuid(clsid).ToString("B") + " started"));
             ImpactOPCServerDlg* dialog = (ImpactOPCServerDlg*)@new(392u);
             DialogConstruct((CDialog*)dialog, 102u, null);
             *(int*)dialog = (int)dialogVtable;
@@ -240,7 +240,7 @@ internal partial class Module1
             DiscoveryStop(p);
             ServerInterfaceStop(server);
             ServerInterfaceShutdown(server);
-            ahv(aht(), Text("OPC server stopped"));
+            LoggerWrite(LoggerInstance(), Text("OPC server stopped"));
             ExitDlg* exitDialog = (ExitDlg*)(*(int*)((nint)p + 332));
             if (exitDialog != null)
             {
@@ -301,9 +301,9 @@ internal partial class Module1
         *(int*)((nint)tray + 1144) = (int)hWnd;
         *(int*)((nint)p + 180) = (int)tray;
         DestructString(text);
-        ahc(p);
+        DlgRebuildTree(p);
         *(sbyte*)((nint)p + 176) = 1;
-        ags(p);
+        DlgUpdateTrayDefaultItem(p);
         return 1;
     }
 
@@ -333,7 +333,7 @@ internal partial class Module1
     /// The system menu's About entry (16) opens the About dialog; SC_MINIMIZE hides the window
     /// to the tray; other commands take the default way.
     /// </summary>
-    internal static unsafe void agp(ImpactOPCServerDlg* p, uint nID, int lParam)
+    internal static unsafe void DlgOnSysCommand(ImpactOPCServerDlg* p, uint nID, int lParam)
     {
         if ((nID & 0xFFF0) == 16)
         {
@@ -342,7 +342,7 @@ internal partial class Module1
         else if (nID == 61472)
         {
             *(sbyte*)((nint)p + 176) = 1;
-            ags(p);
+            DlgUpdateTrayDefaultItem(p);
             WndShowWindow((CWnd*)p, 0);
         }
         else
@@ -355,7 +355,7 @@ internal partial class Module1
     /// Keeps the tray menu's default item (+1140 of the tray) in step with the window: the show
     /// command while the window is hidden, none while it is shown.
     /// </summary>
-    internal static unsafe void ags(ImpactOPCServerDlg* p)
+    internal static unsafe void DlgUpdateTrayDefaultItem(ImpactOPCServerDlg* p)
     {
         int tray = *(int*)((nint)p + 180);
         if (tray != 0)
@@ -367,7 +367,7 @@ internal partial class Module1
     /// <summary>
     /// Rebuilds the tree control from the namespace: a top item per device, its inputs below.
     /// </summary>
-    internal static unsafe void ahc(ImpactOPCServerDlg* p)
+    internal static unsafe void DlgRebuildTree(ImpactOPCServerDlg* p)
     {
         CTreeCtrl* treeCtrl = (CTreeCtrl*)((nint)p + 192);
         int app = *(int*)((nint)p + 184);
@@ -467,7 +467,7 @@ internal partial class Module1
     /// </summary>
     internal const string RunKey = "Software\\Microsoft\\Windows\\CurrentVersion\\Run";
 
-    internal static unsafe bool aen(int app)
+    internal static unsafe bool AppRunAtStartup(int app)
     {
         HKEY__* key = null;
         uint size = 0;
@@ -484,7 +484,7 @@ internal partial class Module1
         return found;
     }
 
-    internal static unsafe void aen(int app, bool value)
+    internal static unsafe void AppRunAtStartup(int app, bool value)
     {
         ATL.CRegKey* key = (ATL.CRegKey*)@new(8u);
         ushort* path = stackalloc ushort[260];
@@ -511,7 +511,7 @@ internal partial class Module1
     /// <summary>
     /// The settings dialog's file-level state, freed at exit.
     /// </summary>
-    internal static unsafe void anf()
+    internal static unsafe void AtExitSettings()
     {
         delete(settingsVtable);
         settingsVtable = null;
@@ -521,7 +521,7 @@ internal partial class Module1
     /// Sets the icon array's size (+4 the handles, +8 the count, +12 the capacity); nGrowBy -1
     /// keeps the growth as it is.
     /// </summary>
-    internal static unsafe void aon(IconArray* p, int nNewSize, int nGrowBy)
+    internal static unsafe void IconArraySetSize(IconArray* p, int nNewSize, int nGrowBy)
     {
         if (nNewSize > *(int*)((nint)p + 12))
         {
@@ -541,7 +541,7 @@ internal partial class Module1
     /// The one logger (64 bytes: +0 its CCriticalSection, +32 the log file), made on first use
     /// and owned through loggerPtr. The log is ImpactOPCServer.log beside the program.
     /// </summary>
-    internal static unsafe ImpactOPCServerLogger* aht()
+    internal static unsafe ImpactOPCServerLogger* LoggerInstance()
     {
         if (loggerPtr == null)
         {
@@ -561,7 +561,7 @@ internal partial class Module1
         return (ImpactOPCServerLogger*)(*(int*)loggerPtr);
     }
 
-    internal static unsafe void ahv(ImpactOPCServerLogger* p, ushort* text)
+    internal static unsafe void LoggerWrite(ImpactOPCServerLogger* p, ushort* text)
     {
         long* time = stackalloc long[2];
         int* local = stackalloc int[9];
@@ -576,14 +576,14 @@ internal partial class Module1
         CriticalSectionUnlock((CCriticalSection*)p);
     }
 
-    internal static unsafe void ahs(ImpactOPCServerLogger* p)
+    internal static unsafe void LoggerDestruct(ImpactOPCServerLogger* p)
     {
         StdioFileClose((CStdioFile*)((nint)p + 32));
         StdioFileDestruct((CStdioFile*)((nint)p + 32));
         DeleteCriticalSection((_RTL_CRITICAL_SECTION*)((nint)p + 8));
     }
 
-    internal static unsafe void ahq()
+    internal static unsafe void AtExitDialog()
     {
         if (loggerPtr != null)
         {

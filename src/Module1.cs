@@ -1672,7 +1672,7 @@ internal partial class Module1
 
     internal static unsafe AFX_MSGMAP* ExitDlgGetMessageMap(ExitDlg* p)
     {
-        return abw();
+        return ExitDlgGetThisMessageMap();
     }
 
     internal static unsafe void ItemPtrListDestruct(ItemPtrList* p)
@@ -1874,7 +1874,7 @@ internal partial class Module1
 
     internal static unsafe AFX_MSGMAP* AppGetMessageMap(CImpactOPCServerApp* p)
     {
-        return aea();
+        return AppGetThisMessageMap();
     }
 
     internal static unsafe void WinAppExPreLoadState(CWinAppEx* p)
@@ -2080,7 +2080,7 @@ internal partial class Module1
 
     internal static unsafe void CallbackLogMessage(ImpactOPCServerCallback* p, ushort* pszMessage)
     {
-        ahv(aht(), pszMessage);
+        LoggerWrite(LoggerInstance(), pszMessage);
     }
 
     internal static unsafe void CallbackDeactivateItems(ImpactOPCServerCallback* p, CTKItem** apItems, uint dwNumItems)
@@ -2129,7 +2129,7 @@ internal partial class Module1
 
     internal static unsafe AFX_MSGMAP* DlgGetMessageMap(ImpactOPCServerDlg* p)
     {
-        return agn();
+        return DlgGetThisMessageMap();
     }
 
     /// <summary>
@@ -2141,14 +2141,15 @@ internal partial class Module1
     }
 
     /// <summary>
-    /// Shows the window with SW_RESTORE (9), clears the flag at +176 and runs ags. It then shows
-    /// with SW_SHOW (5), or with SW_HIDE (0) if ags has set the flag again.
+    /// Shows the window with SW_RESTORE (9), clears the flag at +176 and runs
+    /// DlgUpdateTrayDefaultItem. It then shows with SW_SHOW (5), or with SW_HIDE (0) if
+    /// DlgUpdateTrayDefaultItem has set the flag again.
     /// </summary>
     internal static unsafe void DlgRestoreWindow(ImpactOPCServerDlg* p)
     {
         WndShowWindow((CWnd*)p, 9);
         *(sbyte*)((nint)p + 176) = 0;
-        ags(p);
+        DlgUpdateTrayDefaultItem(p);
         int nResult;
         if (*(byte*)((nint)p + 176) == 0)
         {
@@ -2162,13 +2163,13 @@ internal partial class Module1
     }
 
     /// <summary>
-    /// The flag at +176 is cleared and ags runs before the timer at +172 is killed and the window
-    /// destroyed. A timer ID of 0 means none is running.
+    /// The flag at +176 is cleared and DlgUpdateTrayDefaultItem runs before the timer at +172 is killed
+    /// and the window destroyed. A timer ID of 0 means none is running.
     /// </summary>
     internal static unsafe int DlgDestroyWindow(ImpactOPCServerDlg* p)
     {
         *(sbyte*)((nint)p + 176) = 0;
-        ags(p);
+        DlgUpdateTrayDefaultItem(p);
         uint num = (uint)(*(int*)((nint)p + 172));
         if (num > 0)
         {
@@ -2192,11 +2193,11 @@ internal partial class Module1
     }
 
     /// <summary>
-    /// 61472 is 0xF020, the SC_MINIMIZE system command, passed to agp.
+    /// 61472 is 0xF020, the SC_MINIMIZE system command, passed to DlgOnSysCommand.
     /// </summary>
     internal static unsafe void DlgOnClose(ImpactOPCServerDlg* p)
     {
-        agp(p, 61472u, 0);
+        DlgOnSysCommand(p, 61472u, 0);
     }
 
     /// <summary>
@@ -2210,12 +2211,12 @@ internal partial class Module1
     }
 
     /// <summary>
-    /// Rebuilds through ahc, then repaints the tree window at +224 at once; returns 0 to the
+    /// Rebuilds through DlgRebuildTree, then repaints the tree window at +224 at once; returns 0 to the
     /// sender.
     /// </summary>
     internal static unsafe int DlgOnRefreshTree(ImpactOPCServerDlg* p, uint wParam, int lParam)
     {
-        ahc(p);
+        DlgRebuildTree(p);
         UpdateWindow((HWND__*)(*(int*)((nint)p + 224)));
         return 0;
     }
@@ -2232,11 +2233,11 @@ internal partial class Module1
 
     internal static unsafe void RegisterAtExitDialog()
     {
-        _atexit_m((delegate*<void>)(&ahq));
+        _atexit_m((delegate*<void>)(&AtExitDialog));
     }
 
     /// <summary>
-    /// Replaces the owned logger. An old logger that differs from _Ptr is passed to ahs and its 64
+    /// Replaces the owned logger. An old logger that differs from _Ptr is passed to LoggerDestruct and its 64
     /// bytes freed. Resetting to the same pointer keeps it alive.
     /// </summary>
     internal static unsafe void LoggerPtrReset(std.logger_ptr* p, ImpactOPCServerLogger* _Ptr)
@@ -2246,7 +2247,7 @@ internal partial class Module1
         {
             if (ptr != null)
             {
-                ahs(ptr);
+                LoggerDestruct(ptr);
                 delete((void*)ptr, 64u);
             }
         }
@@ -2586,19 +2587,19 @@ internal partial class Module1
 
     internal static unsafe AFX_MSGMAP* SettingsDialogGetMessageMap(SettingsDialog* p)
     {
-        return alp();
+        return SettingsDialogGetThisMessageMap();
     }
 
     /// <summary>
     /// The checkbox bound to control 1023 is the member at +168, so its window handle is at +200 (a
-    /// CWnd keeps its handle at +32). Its initial check (BM_SETCHECK, 241) comes from aen for the
+    /// CWnd keeps its handle at +32). Its initial check (BM_SETCHECK, 241) comes from AppRunAtStartup for the
     /// module state field at +4. Returning 1 lets the default focus stand.
     /// </summary>
     internal static unsafe int SettingsDialogOnInitDialog(SettingsDialog* p)
     {
         DialogOnInitDialog((CDialog*)p);
         int num;
-        if (aen(*(int*)((nint)AfxGetModuleState() + 4)))
+        if (AppRunAtStartup(*(int*)((nint)AfxGetModuleState() + 4)))
         {
             num = 1;
         }
@@ -2611,7 +2612,7 @@ internal partial class Module1
     }
 
     /// <summary>
-    /// The state read with BM_GETCHECK (240) is reduced to 0 or 1 before it goes to aen. Any
+    /// The state read with BM_GETCHECK (240) is reduced to 0 or 1 before it goes to AppRunAtStartup. Any
     /// nonzero state, indeterminate included, counts as set. DialogOnOK then ends the dialog.
     /// </summary>
     internal static unsafe void SettingsDialogOnOK(SettingsDialog* p)
@@ -2627,7 +2628,7 @@ internal partial class Module1
             b = 1;
         }
         byte param = b;
-        aen(num, param != 0);
+        AppRunAtStartup(num, param != 0);
         DialogOnOK((CDialog*)p);
     }
 
@@ -2637,7 +2638,7 @@ internal partial class Module1
 
     internal static unsafe void RegisterAtExitSettings()
     {
-        _atexit_m((delegate*<void>)(&anf));
+        _atexit_m((delegate*<void>)(&AtExitSettings));
     }
 
     /// <summary>
@@ -2690,12 +2691,13 @@ internal partial class Module1
 
     internal static unsafe AFX_MSGMAP* SystemTrayGetMessageMap(CSystemTray* p)
     {
-        return aog();
+        return SystemTrayGetThisMessageMap();
     }
 
     /// <summary>
     /// Bit 1 at +24 of the archive marks loading. Storing writes the count at +8. Loading reads a
-    /// count and passes it to aon with -1 before the elements are read into the buffer at +4.
+    /// count and passes it to IconArraySetSize with -1 before the elements are read into the buffer
+    /// at +4.
     /// </summary>
     internal static unsafe void IconArraySerialize(IconArray* p, CArchive* A_0)
     {
@@ -2706,7 +2708,7 @@ internal partial class Module1
         else
         {
             uint num = ArchiveReadCount(A_0);
-            aon(p, (int)num, -1);
+            IconArraySetSize(p, (int)num, -1);
         }
         SerializeIcons(A_0, (HICON__**)(*(int*)((nint)p + 4)), *(int*)((nint)p + 8));
     }

@@ -34,7 +34,8 @@ public unsafe class ModuleTests
             expected.Add(i % 3);
         }
         Assert.Equal(expected, ran);
-        // anf and AtExitBrowser ran after the later entries: the settings and browser tables are gone.
+        // AtExitSettings and AtExitBrowser ran after the later entries: the settings and browser
+        // tables are gone.
         Assert.True(Module1.browserVtable == null && Module1.settingsVtable == null);
         Assert.True(Module1.__onexitbegin_m == null);
     }
