@@ -30,17 +30,17 @@ internal partial class Module1
     /// <summary>
     /// The VARTYPE of a tool input type, as NamespaceTypeMatches maps it; VT_EMPTY for others.
     /// </summary>
-    internal static ushort ToolInputVarType(int inputType)
+    internal static ushort ToolInputVarType(Impact__OPCDataType inputType)
     {
         switch (inputType)
         {
-        case 1:
+        case Impact__OPCDataType.Bool:
             return 11;
-        case 2:
+        case Impact__OPCDataType.Int:
             return 3;
-        case 3:
+        case Impact__OPCDataType.Double:
             return 5;
-        case 4:
+        case Impact__OPCDataType.String:
             return 8;
         }
         return 0;
@@ -71,12 +71,12 @@ internal partial class Module1
                 tag = (CDerivedItem*)@new(56u);
                 ConstructString((ATL.CStringW*)((nint)tag + 48), inputName);
                 *(int*)((nint)tag + 32) = 1;
-                *(ushort*)((nint)tag + 20) = ToolInputVarType((int)inputType);
+                *(ushort*)((nint)tag + 20) = ToolInputVarType(inputType);
                 ItemTreeInsertNode(tree, inputName, tag, branch, (CItemNode*)(-65535));
             }
             else if (!NamespaceTypeMatches(p, tag, inputType))
             {
-                *(ushort*)((nint)tag + 20) = ToolInputVarType((int)inputType);
+                *(ushort*)((nint)tag + 20) = ToolInputVarType(inputType);
             }
             *(int*)((nint)tag + 52) = (int)impact;
         }
